@@ -128,7 +128,7 @@ namespace GqDesk
             foreach (var f in fy)
             {
                 b.AppendLine(f.Year + "," + F(f.MainRev) + "," + F(f.OtherRev) + "," + F(f.Revenue)
-                    + "," + F(f.IncomeTotal) + "," + F(f.NetAssets) + "," + F(f.RdActual) + "," + F(f.RdCounted) + "," + F(f.RdDomestic)
+                    + "," + F(f.TotalIncome) + "," + F(f.NetAssets) + "," + F(f.RdActual) + "," + F(f.RdCounted) + "," + F(f.RdDomestic)
                     + "," + (f.Revenue > 0 ? (f.RdCounted / f.Revenue * 100).ToString("0.00") : "0.00"));
             }
             var last3 = Calc.Last3(e);
