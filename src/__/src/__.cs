@@ -15,7 +15,7 @@ namespace GqDesk
         private Enterprise ent;
         private Label title, chipGate, chipScore, chipMat, verdict;
         private TextBox tbName, tbCredit, tbReg, tbAddr, tbContact, tbPhone, tbMemo, tbBiz;
-        private ComboBox cbField, cbSub, cbSub3, cbStage;
+        private ComboBox cbField, cbSub, cbSub3, cbStage, cbOwner;
         private NumericUpDown numTotal, numTech, numYear;
         private CheckBox ckOk;
         private Label lbStaff;
@@ -137,6 +137,8 @@ namespace GqDesk
             cbSub3 = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Ui.F(9.5f) };
             cbStage = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Ui.F(9.5f) };
             foreach (var s in new[] { "建档", "核算", "撰写", "对账", "组卷", "已报送" }) cbStage.Items.Add(s);
+            cbOwner = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Ui.F(9.5f), Enabled = Store.CurrentRole == "管理员" };
+            foreach (var a in Store.Accounts()) cbOwner.Items.Add(a.Name);
 
             numTotal = new NumericUpDown { Maximum = 999999, Width = 260, Font = Ui.F(9.5f) };
             numTech = new NumericUpDown { Maximum = 999999, Width = 260, Font = Ui.F(9.5f) };
@@ -152,7 +154,7 @@ namespace GqDesk
             Row(p, 8, y, "技术领域（一级，可后定）", cbField, "领域（二级）", cbSub); y += step;
             Row(p, 8, y, "细分领域（三级）", cbSub3, "阶段", cbStage); y += step;
             Row(p, 8, y, "职工总数", numTotal, "科技人员数", numTech); y += step;
-            Row(p, 8, y, "申报年度", numYear, "", null); y += step;
+            Row(p, 8, y, "申报年度", numYear, "负责人（管理员分企业）", cbOwner); y += step;
             Row(p, 8, y, "备注", tbMemo, "", null); y += step;
             Row(p, 8, y, "主营产品／服务（写清楚做什么，推荐领域要用）", tbBiz, "", null); y += step;
 
@@ -260,6 +262,7 @@ namespace GqDesk
             numTech.Value = ent.StaffTech;
             numYear.Value = ent.Year < 2020 ? DateTime.Now.Year : ent.Year;
             ckOk.Checked = ent.ComplianceOk;
+            cbOwner.SelectedItem = ent.Owner;
             StaffHint();
         }
 
@@ -296,6 +299,7 @@ namespace GqDesk
             ent.StaffTech = (int)numTech.Value;
             ent.Year = (int)numYear.Value;
             ent.ComplianceOk = ckOk.Checked;
+            if (cbOwner.Enabled && cbOwner.SelectedItem != null) ent.Owner = cbOwner.Text;
             Store.Save(ent);
             title.Text = ent.Name;
             Text = "高企工作台 · " + ent.Name;
@@ -814,14 +818,15 @@ namespace GqDesk
                     int idx = gMat.CurrentRow.Index;
                     if (idx >= 0 && idx < ent.Mats.Count) pick = ent.Mats[idx];
                 }
-                if (pick == null || string.IsNullOrEmpty(pick.Path) || !File.Exists(pick.Path))
+                Func<MatItem, string> full = m => m == null || string.IsNullOrEmpty(m.Path) ? "" : Path.Combine(Store.Root, m.Path.Split('；')[0]);
+                if (pick == null || !File.Exists(full(pick)))
                 {
                     foreach (var m in ent.Mats)
-                        if (!string.IsNullOrEmpty(m.Path) && File.Exists(m.Path)) { pick = m; break; }
+                        if (File.Exists(full(m))) { pick = m; break; }
                 }
                 using (var f = new OcrForm())
                 {
-                    if (pick != null && !string.IsNullOrEmpty(pick.Path) && File.Exists(pick.Path)) f.LoadImage(pick.Path);
+                    if (File.Exists(full(pick))) f.LoadImage(full(pick));
                     f.ShowDialog(this);
                 }
             };
@@ -903,7 +908,7 @@ namespace GqDesk
 
         private static string Rel(string abs)
         {
-            if (abs.StartsWith(Store.Root, StringComparison.OrdinalIgnoreCase)) return abs.Substring(Store.Root.Length).TrimStart('\\');
+            if (abs.StartsWith(Store.Root, StringComparison.OrdinalIgnoreCase)) return abs.Substring(Store.Root.Length).TrimStart('\\', '/');
             return abs;
         }
 

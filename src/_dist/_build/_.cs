@@ -272,12 +272,12 @@ namespace GqDesk {
         string ext = Path.GetExtension(file).ToLowerInvariant();
         if (ext == ".zip") {
           Directory.CreateDirectory(Dir);
-          string baseDir = Path.GetFullPath(Dir).TrimEnd('\\') + "\\";
+          string baseDir = Path.GetFullPath(Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
           using (ZipArchive z = ZipFile.OpenRead(file)) {
             foreach (ZipArchiveEntry e in z.Entries) {
-              string p = Path.GetFullPath(Path.Combine(Dir, e.FullName.Replace('/', '\\')));
+              string p = Path.GetFullPath(Path.Combine(Dir, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
               if (!p.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) &&
-                  !string.Equals(p.TrimEnd('\\') + "\\", baseDir, StringComparison.OrdinalIgnoreCase)) {
+                  !string.Equals(p.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, baseDir, StringComparison.OrdinalIgnoreCase)) {
                 err = "压缩包内路径超出扩展包目录：" + e.FullName; return false;
               }
               if (e.FullName.EndsWith("/")) Directory.CreateDirectory(p);
