@@ -11,4 +11,4 @@ bash stubs/ocr-pack.sh bin/Release/PaddleOCRSharp.dll bin/Release/ocr-pack.zip
 dotnet build tests/GqDesk.Tests.csproj -c Release -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 # 测试里有开窗体的，统一放在 xvfb 下跑
-xvfb-run -a mono "$runner" tests/bin/Release/GqDesk.Tests.dll -noshadow -noappdomain -parallel none
+xvfb-run -a mono "$runner" tests/bin/Release/GqDesk.Tests.dll -noshadow -parallel none

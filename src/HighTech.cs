@@ -422,7 +422,7 @@ namespace GqDesk
           else
           {
             Genre.Save(new UTF8Encoding(false).GetString(blb), newGenre);
-            message = "体裁已更新到 " + newGenre + "。";
+            message = (message.Length > 0 ? message + "\n" : "") + "体裁已更新到 " + newGenre + "。";
             changed = true;
           }
         }

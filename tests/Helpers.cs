@@ -21,6 +21,16 @@ namespace GqDesk.Tests
         public static void Init(Action then = null)
         {
             Environment.SetEnvironmentVariable("GQ_DATA_ROOT", Root);
+            // 替身：explorer.exe 走 PATH；msedge.exe 链到 Pdf.EdgePath 在 Mono 下找的文件名与 Process.Start 真正执行的路径
+            string stubs = Path.Combine(Repo, "stubs"), edge = Path.Combine(Root, "xdg", "Microsoft", "Edge", "Application");
+            if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs))
+            {
+                Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg"));
+                Directory.CreateDirectory(edge);
+                foreach (var link in new[] { Path.Combine(edge, "msedge.exe"), Path.Combine(Root, "xdg", "Microsoft\\Edge\\Application\\msedge.exe") })
+                    System.Diagnostics.Process.Start("ln", "-sf \"" + Path.Combine(stubs, "msedge.exe") + "\" \"" + link + "\"").WaitForExit();
+            }
             Prepare();
             if (then != null) then();
         }
@@ -34,7 +44,7 @@ namespace GqDesk.Tests
 
         static string FindRepo()
         {
-            string d = AppDomain.CurrentDomain.BaseDirectory;
+            string d = Path.GetDirectoryName(typeof(T).Assembly.Location);
             while (d != null && !File.Exists(Path.Combine(d, "GqDesk.csproj"))) d = Path.GetDirectoryName(d);
             return d;
         }
