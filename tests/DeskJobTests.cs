@@ -143,7 +143,7 @@ namespace GqDesk.Tests
             T.Call(up, "DoRollback");
             Assert.Equal("2026.12.1", Rules.Version);
             T.Call(up, "OpenDir", Sync.RuleDir);
-            Assert.Empty(Modal.Said.Where(s => !s.StartsWith("已设置") && !s.StartsWith("把口径回滚")));
+            Assert.DoesNotContain(Modal.Said, s => !s.StartsWith("已设置") && !s.StartsWith("把口径回滚"));
 
             var ai = new AiForm(); ai.Show();
             T.Get<TextBox>(ai, "url").Text = b + "/api/v3"; T.Get<TextBox>(ai, "model").Text = "stub";

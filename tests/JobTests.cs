@@ -109,7 +109,7 @@ namespace GqDesk.Tests
             search.Text = name;
             grid.CurrentCell = grid.Rows[0].Cells[0];
             T.Call(pp, "DelSel");
-            Assert.Empty(Store.Enterprises().Where(x => x.Name == name));
+            Assert.DoesNotContain(Store.Enterprises(), x => x.Name == name);
             Assert.Contains(Directory.GetDirectories(Store.RecycleDir), d => d.Contains(name));
         }
 
