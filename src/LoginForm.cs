@@ -49,7 +49,7 @@ namespace GqDesk
             Store.Log(a.Name, "登录", a.Role);
             if (a.MustChange)
             {
-                PasswordDialog pd = new PasswordDialog(a.Name, true);
+                using (PasswordDialog pd = new PasswordDialog(a.Name, true))
                 if (pd.ShowDialog() != DialogResult.OK) { Close(); return; }
             }
             DialogResult = DialogResult.OK; Close();

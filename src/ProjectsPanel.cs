@@ -122,7 +122,7 @@ namespace GqDesk
                 MessageBox.Show(this, "只有管理员能建企业档案。\n需要一个新项目：请管理员建档并把企业指派给你。", "权限", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var dlg = new NewEnterpriseDialog();
+            using (var dlg = new NewEnterpriseDialog())
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
                 Reload(); main.OpenEnterprise(dlg.NewId);

@@ -55,9 +55,11 @@ namespace GqDesk.Tests
             T.Call(pd, "Save");
             Assert.Contains("口令至少 8 位", Modal.Said[0]);
 
+            Form shown = null;
             Modal.Reset(d =>
             {
                 if (!(d is PasswordDialog)) return false;
+                shown = d;
                 T.Get<TextBox>(d, "pw1").Text = T.Get<TextBox>(d, "pw2").Text = "NewPass#2026";
                 T.Call(d, "Save");
                 return true;
@@ -65,6 +67,7 @@ namespace GqDesk.Tests
             T.Get<TextBox>(f, "pwBox").Text = "Gq@2026";
             T.Call(f, "DoLogin");
             Assert.Equal(DialogResult.OK, f.DialogResult);
+            Assert.True(shown.IsDisposed);   // 不释放的话，Mono 在终结时会崩
             Assert.False(Store.Verify("admin", "NewPass#2026").MustChange);
         }
 
@@ -86,9 +89,11 @@ namespace GqDesk.Tests
             var mf = new MainForm(); mf.Show();
             var pp = T.Get<ProjectsPanel>(mf, "projectsPanel");
             string name = "登记测试" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Form shown = null;
             Modal.Reset(d =>
             {
                 if (!(d is NewEnterpriseDialog)) return false;
+                shown = d;
                 T.Call(d, "SaveIt");                                    // 名称空着 → 提示必填
                 T.Get<TextBox>(d, "tbName").Text = name;
                 T.Get<TextBox>(d, "tbCredit").Text = "91" + name;
@@ -98,6 +103,7 @@ namespace GqDesk.Tests
             });
             T.Call(pp, "NewEnt");
             Assert.Contains("企业名称必填", Modal.Said);
+            Assert.True(shown.IsDisposed);
             var grid = Grid(pp, "grid");
             var row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == name);
             Assert.Equal("2/8", row.Cells[5].Value);   // 只有成立年限与无事故过了
@@ -131,13 +137,16 @@ namespace GqDesk.Tests
             var grid = Grid(up, "grid");
             Action pick = () => grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "王经办").Cells[0];
             pick();
+            Form shown = null;
             Modal.Reset(d =>
             {
                 if (!(d is PasswordDialog)) return false;
+                shown = d;
                 T.Get<TextBox>(d, "pw1").Text = T.Get<TextBox>(d, "pw2").Text = "Reset#2026";
                 T.Call(d, "Save"); return true;
             });
             T.Call(up, "ResetPw");
+            Assert.True(shown.IsDisposed);
             Assert.NotNull(Store.Verify("王经办", "Reset#2026"));
             pick();
             T.Call(up, "Toggle");

@@ -85,7 +85,7 @@ namespace GqDesk
         {
             if (!Guard()) return;
             var name = Selected(); if (name.Length == 0) return;
-            var dlg = new PasswordDialog(name, false);
+            using (var dlg = new PasswordDialog(name, false))
             dlg.ShowDialog(this); Reload();
         }
 
