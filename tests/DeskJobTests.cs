@@ -29,9 +29,7 @@ namespace GqDesk.Tests
 
         public void Dispose()
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); }
-            Modal.Handle = null;
-            Modal.DisposeSeen();
+            Modal.CloseAll();
         }
 
         /// 本机回环服务：AI 接口与更新站。
@@ -45,14 +43,6 @@ namespace GqDesk.Tests
             server.StandardOutput.ReadLine();   // listening on …
             AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch { } };
             return Base = "http://127.0.0.1:" + port;
-        }
-
-        static EnterpriseForm Open(Enterprise e)
-        {
-            Store.Save(e);
-            var f = new EnterpriseForm(new MainForm(), e.Id);
-            f.Show();
-            return f;
         }
 
         static Button Btn(Control c, string text)
@@ -69,7 +59,7 @@ namespace GqDesk.Tests
         public void Documents_BuildAllWritesEveryFormat()
         {
             var e = T.Sample("出卷页");
-            var f = Open(e);
+            var f = T.Open(e);
             Modal.Answer = DialogResult.OK;                 // “现在打开文件夹？” → explorer.exe 替身
             T.Call(f, "BuildAll");
             Assert.Contains(Modal.Said, s => s.StartsWith("已生成 14 份材料到"));
@@ -98,7 +88,7 @@ namespace GqDesk.Tests
             string b = Server();
             Ai.Cfg.Enabled = true; Ai.Cfg.BaseUrl = b + "/api/v3"; Ai.Cfg.Model = "stub"; Ai.Cfg.SkipPreview = false; Ai.SetKey("sk-test"); Ai.Save();
             var e = T.Sample("AI出卷"); e.Rds.RemoveRange(1, 2);
-            var f = Open(e);
+            var f = T.Open(e);
             Docs.OutPdf = false;
             try
             {
@@ -161,7 +151,7 @@ namespace GqDesk.Tests
         public void Tax_ComputeImportSaveDraftAndAsk()
         {
             var e = T.Sample("汇算页");
-            var f = Open(e);
+            var f = T.Open(e);
             T.Call(f, "FillTaxYears"); T.Call(f, "RefreshTax");
             Assert.Equal("2025", T.Get<ComboBox>(f, "cbTaxYear").SelectedItem);
             T.Get<CheckBox>(f, "ckHt").Checked = true;
@@ -212,7 +202,7 @@ namespace GqDesk.Tests
                 bmp.Save(img);
             }
             e.Mats[3].Path = img.Substring(Store.Root.Length + 1); e.Mats[3].Status = "有";
-            var f = Open(e);
+            var f = T.Open(e);
             string pack = Path.Combine(T.Repo, "bin", "Release", "ocr-pack.zip"), txt = Path.Combine(T.Root, "识别.txt"), got = null;
             Modal.Reset(d =>
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -67,6 +68,15 @@ namespace GqDesk.Tests
             return (X)t.GetField(field, All).GetValue(o is Type ? null : o);
         }
 
+        /// 存档后像双击项目坞那样打开工作台。
+        public static EnterpriseForm Open(Enterprise e)
+        {
+            Store.Save(e);
+            var f = new EnterpriseForm(new MainForm(), e.Id);
+            f.Show();
+            return f;
+        }
+
         /// 一家录齐三年数据、能过八条门槛的企业。
         public static Enterprise Sample(string name)
         {
@@ -128,11 +138,12 @@ namespace GqDesk.Tests
             timer.Start();
         }
 
-        /// 见过的窗体一并释放：留给终结器的话，Mono 会在收尾时因布局报错而崩。
-        public static void DisposeSeen()
+        /// 测试收尾：关掉开着的窗体，见过的一并释放——留给终结器的话，Mono 会在收尾时因布局报错而崩。
+        public static void CloseAll()
         {
+            foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) { f.Close(); f.Dispose(); }
             foreach (var f in seen) f.Dispose();
-            seen.Clear(); handled.Clear();
+            seen.Clear(); handled.Clear(); Handle = null;
         }
 
         /// Mono 的文件对话框：把路径填进文件名框再点“打开/保存”。

@@ -10,8 +10,6 @@ namespace GqDesk.Tests
     /// 每个作业一条：按用户点的路子走程序自己的窗体与处理函数。
     public class JobTests : IDisposable
     {
-        MainForm main;
-
         public JobTests()
         {
             T.Init(SignedIn);
@@ -25,18 +23,7 @@ namespace GqDesk.Tests
 
         public void Dispose()
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); }
-            Modal.Handle = null;
-            Modal.DisposeSeen();
-        }
-
-        EnterpriseForm Open(Enterprise e)
-        {
-            Store.Save(e);
-            main = main ?? new MainForm();
-            var f = new EnterpriseForm(main, e.Id);
-            f.Show();
-            return f;
+            Modal.CloseAll();
         }
 
         static DataGridView Grid(object o, string name) { return T.Get<DataGridView>(o, name); }
@@ -163,7 +150,7 @@ namespace GqDesk.Tests
                 a.Hash = Store.HashPw("x", a.Salt); list.Add(a); Store.SaveAccounts(list);
             }
             var e = Enterprise.New("admin"); e.Name = "档案测试"; e.RegDate = "2018-01-01";
-            var f = Open(e);
+            var f = T.Open(e);
             T.Get<ComboBox>(f, "cbField").SelectedItem = "电子信息";
             Assert.True(T.Get<ComboBox>(f, "cbSub").Items.Contains("软件"));
             T.Get<ComboBox>(f, "cbSub").SelectedItem = "软件";
@@ -183,14 +170,14 @@ namespace GqDesk.Tests
             Assert.Contains(Modal.Said, s => s.StartsWith("领域已改为"));
 
             Store.CurrentRole = "经办人";
-            Assert.False(T.Get<ComboBox>(new EnterpriseForm(main, e.Id), "cbOwner").Enabled);
+            Assert.False(T.Get<ComboBox>(new EnterpriseForm(new MainForm(), e.Id), "cbOwner").Enabled);
         }
 
         [Fact]
         public void Finance_SaveYearsRerunsCheck()
         {
             var e = Enterprise.New("admin"); e.Name = "财务测试"; e.Year = 2026;
-            var f = Open(e);
+            var f = T.Open(e);
             var gFin = Grid(f, "gFin"); var gRd = Grid(f, "gRd");
             Assert.Equal("2023", gFin.Rows[0].Cells[0].Value);
             for (int r = 0; r < 3; r++) { gFin.Rows[r].Cells[1].Value = "10000000"; gRd.Rows[r].Cells[1].Value = "600000"; gRd.Rows[r].Cells[9].Value = "600000"; }
@@ -204,7 +191,7 @@ namespace GqDesk.Tests
         [Fact]
         public void Ip_SaveTableRecomputesScore()
         {
-            var f = Open(T.Sample("知产页"));
+            var f = T.Open(T.Sample("知产页"));
             var g = Grid(f, "gIp"); g.Rows.Clear();
             g.Rows.Add(new object[] { "Ⅰ类", "一种方法", "ZL1", "2024-01-01", "x", "否", "是", "" });
             g.Rows.Add(new object[] { "II", "", "", "", "", "否", "否", "" });
@@ -217,7 +204,7 @@ namespace GqDesk.Tests
         [Fact]
         public void Trans_SaveRecomputesScore()
         {
-            var f = Open(T.Sample("转化页"));
+            var f = T.Open(T.Sample("转化页"));
             var g = Grid(f, "gTr"); g.Rows.Clear();
             for (int i = 0; i < 6; i++) g.Rows.Add(new object[] { "2024", "成果" + (i % 3), "自行投资转化", "", "" });
             T.Call(f, "SaveTrans");
@@ -228,7 +215,7 @@ namespace GqDesk.Tests
         [Fact]
         public void Org_SaveFourScoresWithinCaps()
         {
-            var f = Open(T.Sample("组织页"));
+            var f = T.Open(T.Sample("组织页"));
             var nums = T.Get<NumericUpDown[]>(f, "orgNums");
             Assert.Equal(4, nums[3].Maximum);
             nums[0].Value = 5; nums[1].Value = 6; nums[2].Value = 3.5m; nums[3].Value = 4;
@@ -242,7 +229,7 @@ namespace GqDesk.Tests
         public void Materials_RegisterFileOpenItAndMark()
         {
             var e = T.Sample("材料页");
-            var f = Open(e);
+            var f = T.Open(e);
             string src = Path.Combine(T.Root, "执照.png");
             File.WriteAllBytes(src, new byte[] { 1, 2, 3 });
             var g = Grid(f, "gMat");
@@ -265,7 +252,7 @@ namespace GqDesk.Tests
         public void Check_GatesScoresAuditAndExports()
         {
             var e = T.Sample("体检页");
-            var f = Open(e);
+            var f = T.Open(e);
             var gate = Grid(f, "gGate");
             Assert.Equal(8, gate.Rows.Count);
             Assert.All(gate.Rows.Cast<DataGridViewRow>(), r => Assert.Equal("达标", r.Cells[4].Value));

@@ -54,6 +54,13 @@ namespace GqDesk
             return t;
         }
 
+        static double PsIncome(Enterprise e, int year)
+        {
+            double s = 0;
+            foreach (var p in e.Pss) if (p.Year == year) s += p.Income;
+            return s;
+        }
+
         static bool Usable(IpItem ip) { return !(ip.Kind == "II" && ip.UsedBefore); }
 
         /// <summary>成长性分档：≥35% 9，≥25% 7，≥15% 5，≥5% 3，>0 1</summary>
@@ -163,8 +170,7 @@ namespace GqDesk
 
             if (latest != null && (latest.TotalIncome > 0 || latest.Revenue > 0))
             {
-                double ps = 0;
-                foreach (var p in e.Pss) if (p.Year == latest.Year) ps += p.Income;
+                double ps = PsIncome(e, latest.Year);
                 double basis = latest.TotalIncome > 0 ? latest.TotalIncome : latest.Revenue;
                 double hr = ps / basis;
                 G(gs, "高新收入占比", "≥ " + (Rules.HighTechMin * 100).ToString("0") + "%", Pct(hr) + "（" + latest.Year + " 年）", hr >= Rules.HighTechMin,
@@ -185,9 +191,8 @@ namespace GqDesk
                 foreach (var rd in e.Rds) if (rd.Year == f.Year) { pc += rd.Cost; any = true; }
                 if ((any || f.RdActual > 0) && Math.Abs(pc - f.RdActual) >= 1)
                     au.Add("[黄] " + f.Year + " 年研发项目费用合计 " + W(pc) + " 万元，与研发费科目合计 " + W(f.RdActual) + " 万元不一致");
-                double allow = f.RdCounted - (f.RdActual - f.RdOther - f.RdOutsource * (1 - Rules.OutsourceRate));   // 其他费用计入额
-                if (f.RdOther > allow + 0.005)
-                    au.Add("[黄] " + f.Year + " 年其他费用 " + W(f.RdOther) + " 万元超过限额，只计入 " + W(allow) + " 万元");
+                if (f.RdOther > f.RdOtherCounted + 0.005)
+                    au.Add("[黄] " + f.Year + " 年其他费用 " + W(f.RdOther) + " 万元超过限额，只计入 " + W(f.RdOtherCounted) + " 万元");
             }
             if (e.Staff.Count > 0)
             {
@@ -201,8 +206,7 @@ namespace GqDesk
                 if (!Usable(ip)) au.Add("[黄] Ⅱ类知识产权「" + ip.Name + "」已在别处用过，不再计分");
             foreach (var f in last3)
             {
-                double ps = 0;
-                foreach (var p in e.Pss) if (p.Year == f.Year) ps += p.Income;
+                double ps = PsIncome(e, f.Year);
                 if (ps > f.Revenue) au.Add("[红] " + f.Year + " 年高新收入 " + W(ps) + " 万元超过销售收入 " + W(f.Revenue) + " 万元");
             }
             if (au.Count == 0) au.Add("[绿] 数据核对未发现问题");
