@@ -15,21 +15,45 @@ namespace GqDesk.Tests
         public void EachGateFailsOnItsOwnRuleWithANote()
         {
             var e = T.Sample("门槛"); e.RegDate = ""; Assert.False(Gate(e, 1).Ok); Assert.Contains("成立日期", Gate(e, 1).Note);
-            e = T.Sample("门槛"); e.RegDate = System.DateTime.Today.AddDays(-100).ToString("yyyy-MM-dd"); Assert.False(Gate(e, 1).Ok);
+            e = T.Sample("门槛"); e.RegDate = System.DateTime.Today.AddDays(-364).ToString("yyyy-MM-dd"); Assert.False(Gate(e, 1).Ok);   // 差一天满一年
+            e.RegDate = System.DateTime.Today.AddDays(-365).ToString("yyyy-MM-dd"); Assert.True(Gate(e, 1).Ok);
             e = T.Sample("门槛"); e.Ips.Clear(); e.Ips.Add(new IpItem { Kind = "II", Name = "软著", UsedBefore = true }); Assert.False(Gate(e, 2).Ok);
             e.Ips.Add(new IpItem { Kind = "II", Name = "实用新型" }); Assert.True(Gate(e, 2).Ok);
             e = T.Sample("门槛"); e.Field2 = ""; Assert.False(Gate(e, 3).Ok);
-            e = T.Sample("门槛"); e.StaffTech = 4; Assert.False(Gate(e, 4).Ok); Assert.Equal("8.00%（4/50）", Gate(e, 4).Actual);
-            e = T.Sample("门槛"); foreach (var f in e.Fin) f.RdDomestic = f.RdActual * 0.5; Assert.False(Gate(e, 5).Ok);
-            e = T.Sample("门槛"); foreach (var f in e.Fin) f.RdPerson = f.Revenue * 0.03; Assert.False(Gate(e, 5).Ok); Assert.Equal("≥ 5%，境内 ≥ 60%", Gate(e, 5).Need);
+            e = T.Sample("门槛"); e.StaffTotal = 1000; e.StaffTech = 99; Assert.False(Gate(e, 4).Ok); Assert.Equal("9.90%（99/1000）", Gate(e, 4).Actual);
+            e.StaffTech = 100; Assert.True(Gate(e, 4).Ok);
+            e = T.Sample("门槛"); foreach (var f in e.Fin) f.RdDomestic = f.RdActual * 0.59; Assert.False(Gate(e, 5).Ok);
+            Assert.Contains("境内研发费不足", Gate(e, 5).Note);
             e = T.Sample("门槛"); e.Pss[0].Income = 800e4; Assert.False(Gate(e, 6).Ok);
             e.Fin[2].TotalIncome = 0; e.Fin[2].MainRev = 1300e4; Assert.True(Gate(e, 6).Ok);   // 收入总额为 0 时按销售收入
             e = T.Sample("门槛"); e.Org.Keys.ToList().ForEach(k => e.Org[k] = 0); Assert.False(Gate(e, 7).Ok);
             e = T.Sample("门槛"); e.ComplianceOk = false; Assert.False(Gate(e, 8).Ok);
-            e = T.Sample("门槛"); e.Fin.Clear();
+        }
+
+        [Fact]
+        public void RdShareLineFollowsLatestRevenueBand()
+        {
+            // 最近一年销售收入 ≤5000万 5%，5000万—2亿 4%，>2亿 3%；分界值归低档（门槛高的一档）
+            var e = T.Sample("档位");
+            System.Func<double, double, bool> ok = (rev, share) =>
+            {
+                foreach (var f in e.Fin) { f.MainRev = f.TotalIncome = rev; f.RdPerson = f.RdDomestic = rev * share; f.RdDirect = 0; }
+                return Gate(e, 5).Ok;
+            };
+            Assert.False(ok(5000e4, 0.045)); Assert.Equal("≥ 5%，境内 ≥ 60%", Gate(e, 5).Need);
+            Assert.True(ok(5001e4, 0.045)); Assert.False(ok(5001e4, 0.035));
+            Assert.False(ok(2e8, 0.035)); Assert.True(ok(2.01e8, 0.035)); Assert.False(ok(2.01e8, 0.025));
+            Assert.Equal("≥ 3%，境内 ≥ 60%", Gate(e, 5).Need);
+        }
+
+        [Fact]
+        public void GatesWithoutDataFailWithWhatToEnter()
+        {
+            var e = T.Sample("门槛"); e.Fin.Clear(); e.StaffTotal = 0;
             var r = Calc.Check(e);
             Assert.False(r.Gates[4].Ok); Assert.Contains("录入", r.Gates[4].Note);
             Assert.False(r.Gates[5].Ok); Assert.Contains("录入", r.Gates[5].Note);
+            Assert.Equal("未填", r.Gates[3].Actual); Assert.False(r.Gates[3].Ok);
             Assert.Equal(r.Gates.Count(g => !g.Ok), r.Fails.Count);
         }
 

@@ -4,20 +4,15 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using GqDesk;
 using Xunit;
 
 namespace GqDesk.Tests
 {
-    /// 出卷、汇算、识图、更新与 AI、渲染转储：要用到 stubs/ 里替身的作业。
+    /// 出卷、汇算、识图、更新与 AI、渲染转储：要用到 stubs/ 里替身或回环服务（Loop）的作业。
     public class DeskJobTests : IDisposable
     {
-        static Process server;
-        static string Base;
-
         public DeskJobTests() { T.Init(SignedIn); }
 
         static void SignedIn()
@@ -30,19 +25,6 @@ namespace GqDesk.Tests
         public void Dispose()
         {
             Modal.CloseAll();
-        }
-
-        /// 本机回环服务：AI 接口与更新站。
-        static string Server()
-        {
-            if (server != null) return Base;
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(T.Repo, "stubs", "Server", "bin", "Release", "Server.exe") + "\" " + port)
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();   // listening on …
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch { } };
-            return Base = "http://127.0.0.1:" + port;
         }
 
         static Button Btn(Control c, string text)
@@ -76,6 +58,17 @@ namespace GqDesk.Tests
             Assert.Contains(files, x => x.StartsWith("01_") && x.EndsWith(".xlsx"));
             Assert.Equal(new[] { "06_RD与PS关联表.pdf：本机未装 Excel" }, Docs.Fail);   // Excel 不替身
             Assert.DoesNotContain("AI_写作记录.txt", files);
+            Func<string, string> html = k => File.ReadAllText(Path.Combine(dir, files.First(x => x.Contains(k) && x.EndsWith(".html"))));
+            Assert.Contains("数据平台研发", html("01_")); Assert.Contains("工程师8", html("名册")); Assert.Contains("PS01", html("02_"));
+            Assert.Contains("RD03 采集网关研发：项目负责人未填", html("00_"));   // 组卷目录附体式自查
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "结题报告"), "RD0*.docx").Length);
+
+            // 忙碌窗里点“取消”：出到一半停下并告知
+            var cancel = new Timer { Interval = 50 };
+            cancel.Tick += delegate { foreach (var b in Application.OpenForms.OfType<BusyForm>().ToList()) Btn(b, "取消").PerformClick(); };
+            cancel.Start();
+            try { T.Call(f, "BuildAll"); } finally { cancel.Dispose(); }
+            Assert.StartsWith("已取消。", Modal.Said.Last());
 
             T.Get<NumericUpDown>(f, "numTech").Value = 3;   // 名册回填科技人员数
             T.Call(f, "BackfillTech");
@@ -85,8 +78,9 @@ namespace GqDesk.Tests
         [Fact]
         public void Documents_WithAiWritesTextsAndLog()
         {
-            string b = Server();
-            Ai.Cfg.Enabled = true; Ai.Cfg.BaseUrl = b + "/api/v3"; Ai.Cfg.Model = "stub"; Ai.Cfg.SkipPreview = false; Ai.SetKey("sk-test"); Ai.Save();
+            string b = Loop.Start();
+            Loop.Set("/v1/chat/completions", 200, Loop.Chat(Loop.Json("purpose content route result keytech innovation intro a b c d".Split(' ').SelectMany(k => new[] { k, new string('字', 24) }).ToArray())));
+            Ai.Cfg.Enabled = true; Ai.Cfg.BaseUrl = b + "/v1"; Ai.Cfg.Model = "stub"; Ai.Cfg.SkipPreview = false; Ai.SetKey("sk-test"); Ai.Save();
             var e = T.Sample("AI出卷"); e.Rds.RemoveRange(1, 2);
             var f = T.Open(e);
             Docs.OutPdf = false;
@@ -107,10 +101,15 @@ namespace GqDesk.Tests
         [Fact]
         public void Updates_CheckVerifiesAppliesRollsBackAndSetsAi()
         {
-            string b = Server();
+            string b = Loop.Start();
+            string rule = Rules.DefaultJson().Replace("2026.12.1", "2026.12.2"), genre = "# 体式 2026.12.2";
+            Loop.Set("/rule", 200, rule); Loop.Set("/genre", 200, genre); Loop.Set("/v1/chat/completions", 200, Loop.Chat("可用"));
+            Loop.Set("/bad", 200, Loop.Json("ruleVersion", "2026.12.3", "ruleUrl", b + "/rule", "sha256", Loop.Sha(genre)));
+            Loop.Set("/manifest", 200, Loop.Json("ruleVersion", "2026.12.2", "ruleUrl", b + "/rule", "sha256", Loop.Sha(rule),
+                "genreVersion", "2026.12.2", "genreUrl", b + "/genre", "genreSha256", Loop.Sha(genre), "appVersion", "0.6.1"));
             var up = new UpdatePanel(); var host = new Form(); host.Controls.Add(up); host.Show();
             Rules.Reset(); File.Delete(Rules.CurFile); Rules.Load();
-            string url = b + "/manifest-badsha.json";
+            string url = b + "/bad";
             Modal.Reset(d =>
             {
                 if (d is AiForm) return false;
@@ -124,7 +123,7 @@ namespace GqDesk.Tests
             Assert.Contains("SHA256 不符", T.Get<TextBox>(up, "log").Text);
             Assert.Equal("2026.12.1", Rules.Version);
 
-            Sync.SaveManifest(b + "/manifest.json");
+            Sync.SaveManifest(b + "/manifest");
             T.Call(up, "DoCheck");
             Assert.Equal("2026.12.2", Rules.Version);
             Assert.Equal("2026.12.2", Genre.Version);
@@ -136,7 +135,7 @@ namespace GqDesk.Tests
             Assert.DoesNotContain(Modal.Said, s => !s.StartsWith("已设置") && !s.StartsWith("把口径回滚"));
 
             var ai = new AiForm(); ai.Show();
-            T.Get<TextBox>(ai, "url").Text = b + "/api/v3"; T.Get<TextBox>(ai, "model").Text = "stub";
+            T.Get<TextBox>(ai, "url").Text = b + "/v1"; T.Get<TextBox>(ai, "model").Text = "stub";
             T.Get<TextBox>(ai, "key").Text = "sk-test"; T.Get<CheckBox>(ai, "on").Checked = true;
             T.Call(ai, "TestConn");
             Assert.Contains(Modal.Said, s => s.StartsWith("连接正常"));

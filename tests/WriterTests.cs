@@ -67,5 +67,31 @@ namespace GqDesk.Tests
             Assert.Equal(new[] { "时延", "20ms", "", "" }, r[1]);
             Assert.Empty((List<string[]>)T.Call(typeof(Docs), "Rows", null, 1));
         }
+
+        [Fact]
+        public void ValidateFlagsEachFormFault()
+        {
+            var e = Enterprise.New("admin"); e.Name = "体式";
+            var r = new RdItem { Year = 2025, Code = "RD01", Name = "数据平台研发", Dept = "研发部", Leader = "张三", Members = 2,
+                StartDate = "2025-01-01", EndDate = "2025-10-31", Budget = 100e4, Cost = 95e4, KeyTech = "甲\n乙", Innovation = "丙\n丁",
+                Indicators = "吞吐|1万|5万|压测\n时延|50ms|20ms|压测\n可用|99%|99.9%|监控", Stages = "设计|1月|方案\n开发|6月|样机\n验收|10月|报告" };
+            e.Rds.Add(r);
+            e.Staff.Add(new StaffItem { Name = "张三", Projects = "RD01", ShareMap = "RD01:50" });
+            e.Staff.Add(new StaffItem { Name = "李四", Projects = "RD01", ShareMap = "RD01:40" });
+            Assert.StartsWith("未发现体式硬伤", Docs.Validate(e).Single());
+
+            r.EndDate = "2024-12-01"; r.Budget = 100.3e4; r.Indicators = "吞吐|1万||压测"; r.Stages = "设计\n开发\n试运行";
+            r.KeyTech = "甲"; r.Purpose = "达到国内领先"; r.Members = 3; r.Leader = "王五"; e.Staff[1].ShareMap = "RD01:60";
+            var w = string.Join("\n", Docs.Validate(e));
+            foreach (var x in new[] { "结束日期早于开始日期", "尾数不是 .00 或 .50", "技术指标 1 项", "缺现有水平、目标值或验证方式", "进度计划末行不是验收",
+                "关键技术少于 2 条", "不可验证表述「国内领先」", "名册参与人数 2 人与 RD 表 3 人不一致", "工时合计 110%", "负责人 王五 未列入本项目组" })
+                Assert.Contains(x, w);
+            Assert.DoesNotContain("创新点少于", w);
+
+            for (int i = 2; i <= 3; i++) e.Rds.Add(new RdItem { Code = "RD0" + i, Name = "项目" + i, Leader = "王五" });
+            r.Cost = r.Budget;
+            w = string.Join("\n", Docs.Validate(e));
+            Assert.Contains("负责人 王五 同期负责 3 个项目", w); Assert.Contains("决算与预算几乎相同", w);
+        }
     }
 }
