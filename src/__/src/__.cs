@@ -818,7 +818,7 @@ namespace GqDesk
                     int idx = gMat.CurrentRow.Index;
                     if (idx >= 0 && idx < ent.Mats.Count) pick = ent.Mats[idx];
                 }
-                Func<MatItem, string> full = m => m == null || string.IsNullOrEmpty(m.Path) ? "" : Path.Combine(Store.Root, m.Path.Split('；')[0]);
+                Func<MatItem, string> full = m => m == null ? "" : Abs(m.Path);
                 if (pick == null || !File.Exists(full(pick)))
                 {
                     foreach (var m in ent.Mats)
@@ -912,13 +912,18 @@ namespace GqDesk
             return abs;
         }
 
+        // 登记的相对路径（多个取第一个）→ 绝对路径
+        private static string Abs(string path)
+        {
+            return string.IsNullOrEmpty(path) ? "" : Path.Combine(Store.Root, path.Split('；')[0]);
+        }
+
         private void OpenAtt()
         {
             var mat = SelectedMat();
             if (mat == null) return;
             if (string.IsNullOrWhiteSpace(mat.Path)) { MessageBox.Show(this, "这份材料还没登记文件"); return; }
-            string first = mat.Path.Split('；')[0];
-            string full = Path.IsPathRooted(first) ? first : Path.Combine(Store.Root, first);
+            string full = Abs(mat.Path);
             if (!File.Exists(full)) { MessageBox.Show(this, "文件不在：" + full); return; }
             try { Process.Start(full); }
             catch (Exception ex) { MessageBox.Show(this, "打不开：" + ex.Message); }
