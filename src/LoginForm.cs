@@ -61,8 +61,10 @@ namespace GqDesk
     {
         TextBox pw1, pw2;
         Account target;
+        bool self;
         public PasswordDialog(string userName, bool selfChange)
         {
+            self = selfChange;
             foreach (Account a in Store.Accounts()) { if (a.Name == userName) target = a; }
             Text = selfChange ? "首次登录请改口令" : "重置 " + userName + " 的口令";
             ClientSize = new Size(420, 230);
@@ -93,7 +95,7 @@ namespace GqDesk
             if (target == null) { DialogResult = DialogResult.Cancel; Close(); return; }
             target.Salt = Store.NewSalt();
             target.Hash = Store.HashPw(pw1.Text, target.Salt);
-            target.MustChange = false;
+            target.MustChange = !self;
             List<Account> all = Store.Accounts();
             for (int i = 0; i < all.Count; i++) { if (all[i].Name == target.Name) all[i] = target; }
             Store.SaveAccounts(all);

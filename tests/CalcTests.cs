@@ -26,6 +26,8 @@ namespace GqDesk.Tests
             Assert.Contains("境内研发费不足", Gate(e, 5).Note);
             e = T.Sample("门槛"); e.Pss[0].Income = 800e4; Assert.False(Gate(e, 6).Ok);
             e.Fin[2].TotalIncome = 0; e.Fin[2].MainRev = 1300e4; Assert.True(Gate(e, 6).Ok);   // 收入总额为 0 时按销售收入
+            e = T.Sample("门槛"); e.Pss[0].Income = 1000e4; Assert.False(Gate(e, 6).Ok);
+            e.Fin[2].Taxfree = 50e4; Assert.True(Gate(e, 6).Ok);   // 总收入＝收入总额－不征税收入
             e = T.Sample("门槛"); e.Org.Keys.ToList().ForEach(k => e.Org[k] = 0); Assert.False(Gate(e, 7).Ok);
             e = T.Sample("门槛"); e.ComplianceOk = false; Assert.False(Gate(e, 8).Ok);
         }

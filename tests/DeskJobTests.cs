@@ -160,12 +160,14 @@ namespace GqDesk.Tests
             Assert.NotEmpty(T.Get<DataGridView>(f, "gTaxRd").Rows);
 
             string csv = Path.Combine(T.Root, "利润表.csv");
-            File.WriteAllText(csv, "项目,本年金额\n营业收入,17000000\n营业成本,9000000\n管理费用,2500000\n销售费用,800000\n利润总额,4700000\n");
+            File.WriteAllText(csv, "项目,本年金额\n营业收入,18000000\n营业成本,9000000\n管理费用,2500000\n销售费用,800000\n利润总额,4700000\n");
             Modal.Reset(d => { if (!(d is ImportForm)) return Modal.PickFile(d, csv); Btn(d, "确认导入").PerformClick(); return true; });
             T.Call(f, "ImportTax");
             Assert.Contains(Modal.Said, s => s.StartsWith("已导入 2025 年度"));
             var y = Store.Get(e.Id).Fin.Single(x => x.Year == 2025);
             Assert.Equal(9000000, y.Cost); Assert.Equal(2500000, y.AdminExp);
+            T.Call(f, "SaveFinance");                                   // 财务与研发页已按导入重载，保存不会写回旧数
+            Assert.Equal(18000000, Store.Get(e.Id).Fin.Single(x => x.Year == 2025).MainRev);
             Assert.NotEmpty(T.Get<DataGridView>(f, "gTaxMain").Rows);
 
             var adj = T.Get<DataGridView>(f, "gAdj");

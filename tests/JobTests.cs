@@ -134,7 +134,14 @@ namespace GqDesk.Tests
             });
             T.Call(up, "ResetPw");
             Assert.True(shown.IsDisposed);
-            Assert.NotNull(Store.Verify("王经办", "Reset#2026"));
+            Assert.True(Store.Verify("王经办", "Reset#2026").MustChange);   // 别人重置的，对方下次登录须自己改
+            var lf = new LoginForm();
+            T.Get<TextBox>(lf, "nameBox").Text = "王经办"; T.Get<TextBox>(lf, "pwBox").Text = "Reset#2026";
+            shown = null;
+            T.Call(lf, "DoLogin");
+            Assert.IsType<PasswordDialog>(shown);
+            Assert.False(Store.Verify("王经办", "Reset#2026").MustChange);
+            SignedIn();
             pick();
             T.Call(up, "Toggle");
             Assert.Null(Store.Verify("王经办", "Reset#2026"));

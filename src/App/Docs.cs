@@ -623,7 +623,7 @@ namespace GqDesk
             int k = 1;
             foreach (var f in files)
             {
-                var rel = f.Substring(dir.Length).TrimStart('\\');
+                var rel = f.Substring(dir.Length).TrimStart('\\', '/');
                 sb.AppendLine("<tr><td class='c'>" + (k++) + "</td><td>" + H(Path.GetFileNameWithoutExtension(f)) + "</td><td>" + H(rel) + "</td></tr>");
             }
             sb.AppendLine("</table>");

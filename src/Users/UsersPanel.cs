@@ -39,6 +39,7 @@ namespace GqDesk
 
             grid = Ui.Grid(new[] { "账号", "角色", "建立时间", "状态", "待改口令" }, new[] { 180, 110, 180, 100, 100 }, true);
             Controls.Add(grid); Controls.Add(addBar); Controls.Add(logh); Controls.Add(log); Controls.Add(hint);
+            grid.Dock = DockStyle.Fill;
             grid.BringToFront();
         }
 

@@ -81,6 +81,7 @@ namespace GqDesk
             };
             Controls.Add(tabs);
             Controls.Add(head);
+            FormClosed += delegate { if (!main.IsDisposed) main.Go("projects"); };
             Load_();
         }
 
@@ -1980,6 +1981,7 @@ namespace GqDesk
                     MessageBox.Show(this, err, "导入");
                     return;
                 }
+                LoadFinance();
                 RefreshTax();
                 MessageBox.Show(this, "已导入 " + year + " 年度：" + form.Count + " 项。核对一下利润总额，再点「按规则测算」。", "导入完成");
             }

@@ -171,7 +171,7 @@ namespace GqDesk
             if (latest != null && (latest.TotalIncome > 0 || latest.Revenue > 0))
             {
                 double ps = PsIncome(e, latest.Year);
-                double basis = latest.TotalIncome > 0 ? latest.TotalIncome : latest.Revenue;
+                double basis = latest.TotalIncome > 0 ? latest.TotalIncome - latest.Taxfree : latest.Revenue;
                 double hr = ps / basis;
                 G(gs, "高新收入占比", "≥ " + (Rules.HighTechMin * 100).ToString("0") + "%", Pct(hr) + "（" + latest.Year + " 年）", hr >= Rules.HighTechMin,
                     ps > 0 ? "" : "登记 " + latest.Year + " 年的高新技术产品（服务）收入");
