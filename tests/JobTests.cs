@@ -175,6 +175,7 @@ namespace GqDesk.Tests
             Modal.Reset(d => { if (!(d is PickDialog)) return false; d.Controls.OfType<Button>().First(b => b.Text == "采纳这条").PerformClick(); return true; });
             T.Call(f, "RecommendField");
             Assert.Contains(Modal.Said, s => s.StartsWith("领域已改为"));
+            Assert.Equal("工业控制软件、嵌入式软件", T.Get<TextBox>(f, "tbBiz").Text);   // 未保存的主营产品不被冲掉
 
             Store.CurrentRole = "经办人";
             Assert.False(T.Get<ComboBox>(new EnterpriseForm(new MainForm(), e.Id), "cbOwner").Enabled);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using GqDesk;
@@ -127,6 +128,21 @@ namespace GqDesk.Tests
             Assert.Equal(new[] { "减：营业成本", "(1,234)" }, rows[2]);         // 有制表符按制表符拆
             Assert.Equal(new[] { "MainRev:1500000", "Cost:-1234", "OtherRev:2000", "Check:300" },
                 SheetRead.Match(rows).Select(h => h.Field + ":" + h.Value));
+        }
+
+        [Fact]
+        public void XlsxEmptyStyledCellKeepsTheNextCell()
+        {
+            Directory.CreateDirectory(T.Root);
+            string p = Path.Combine(T.Root, "利润表.xlsx");
+            if (File.Exists(p)) File.Delete(p);
+            using (var z = ZipFile.Open(p, ZipArchiveMode.Create))
+            {
+                Action<string, string> put = (n, x) => { using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(x); };
+                put("xl/sharedStrings.xml", "<sst><si><t>营业收入</t></si></sst>");
+                put("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row r=\"1\"><c r=\"A1\" s=\"1\"/><c r=\"B1\" t=\"s\"><v>0</v></c><c r=\"C1\"><v>1500000</v></c></row></sheetData></worksheet>");
+            }
+            Assert.Equal(new[] { "", "营业收入", "1500000" }, SheetRead.Read(p)[0]);   // Excel 把空的带格式单元格写成 <c .../>
         }
     }
 }

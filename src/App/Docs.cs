@@ -318,11 +318,11 @@ namespace GqDesk
             sb.AppendLine("</table>");
 
             double total = 0;
-            foreach (var y in Calc.Last3(e)) total += y.MainRev;
+            foreach (var y in Calc.Last3(e)) total = y.MainRev;   // Last3 旧在前，留下的是近一年
             sb.AppendLine("<h2>二、高新技术产品收入占比</h2><table>");
             sb.AppendLine("<tr><th style='width:33%'>口径</th><th style='width:25%'>金额(万元)</th><th>说明</th></tr>");
             sb.AppendLine("<tr><td>近一年高新技术产品（服务）收入</td><td class='r'>" + W(income) + "</td><td>PS 表合计；须有对应合同、发票、检测报告支撑</td></tr>");
-            sb.AppendLine("<tr><td>近一年总收入</td><td class='r'>" + W(total) + "</td><td>近三年主营业务收入合计</td></tr>");
+            sb.AppendLine("<tr><td>近一年总收入</td><td class='r'>" + W(total) + "</td><td>近一年主营业务收入</td></tr>");
             sb.AppendLine("<tr><td>占比</td><td class='r'>" + (total > 0 ? (income / total * 100).ToString("0.00") + "%" : TODO) + "</td><td>门槛 60%</td></tr></table>");
             return Write(dir, "02_高新技术产品PS表.html", Shell("高新技术产品（服务）汇总表", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
@@ -1219,7 +1219,7 @@ namespace GqDesk
                 sb.AppendLine("<h2>七、结论与推广应用</h2>");
                 sb.AppendLine("<p>项目完成了立项报告确定的研究内容与考核指标，形成的技术成果已应用于"
                     + (string.IsNullOrEmpty(e.MainBiz) ? "公司主营产品" : H(e.MainBiz)) + "，"
-                    + (r.Status == "结题" ? "具备验收条件，同意通过验收。" : "项目仍在实施，本次为阶段结题。") + "</p>");
+                    + ((r.Status ?? "").IndexOf("结题") >= 0 || (r.Status ?? "").IndexOf("完成") >= 0 ? "具备验收条件，同意通过验收。" : "项目仍在实施，本次为阶段结题。") + "</p>");
                 sb.AppendLine("<p>后续将继续按批量生产数据优化工艺窗口，并把该技术推广到同系列其他规格产品；对批量运行中暴露的工艺波动，纳入下一轮工艺改进课题继续研究。</p>");
 
                 sb.AppendLine("<h2>八、验收意见</h2>");

@@ -1614,7 +1614,11 @@ namespace GqDesk
                 if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Selected == null) return;
                 Fields.Apply(ent, dlg.Selected);
                 Store.Save(ent);
-                LoadProfile();
+                if (cbField.Items.Contains(ent.Field1)) cbField.SelectedItem = ent.Field1;   // 只刷新领域三级，档案页没保存的字留着
+                FillSub();
+                if (!string.IsNullOrEmpty(ent.Field2)) cbSub.SelectedItem = ent.Field2;
+                FillSub3();
+                if (!string.IsNullOrEmpty(ent.Field3)) cbSub3.SelectedItem = ent.Field3;
                 RunCheck();
                 MessageBox.Show(this, "领域已改为：" + Fields.FullPath(ent) + "（" + Fields.Code(ent) + "）\n记得回档案页点“保存档案”，并确认三级条目与主营产品对得上。", "已采纳");
             }

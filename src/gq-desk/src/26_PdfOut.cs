@@ -134,7 +134,7 @@ namespace GqDesk {
                 // headless 直接把 HTML 渲染成 PDF
                 string args = "--headless=new --disable-gpu --no-pdf-header-footer --run-all-compositor-stages-before-draw --virtual-time-budget=4000 --print-to-pdf=\"" + pdf + "\" \"file:///" + htmlFile.Replace("\\", "/") + "\"";
                 ProcessStartInfo psi = new ProcessStartInfo(edge, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-                using (Process p = Process.Start(psi)) { p.StandardError.ReadToEnd(); p.WaitForExit(60000); }
+                using (Process p = Process.Start(psi)) { p.StandardError.ReadToEndAsync(); if (!p.WaitForExit(60000)) p.Kill(); }
                 for (int i = 0; i < 20 && !File.Exists(pdf); i++) Thread.Sleep(150);
                 How = File.Exists(pdf) ? "Edge 打印" : "Edge 打印未产出";
                 return File.Exists(pdf);

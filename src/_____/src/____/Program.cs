@@ -265,7 +265,7 @@ namespace GqDesk
         static readonly System.Text.RegularExpressions.Regex ReSi = new System.Text.RegularExpressions.Regex(@"<si>(.*?)</si>", System.Text.RegularExpressions.RegexOptions.Singleline);
         static readonly System.Text.RegularExpressions.Regex ReT = new System.Text.RegularExpressions.Regex(@"<t[^>]*>(.*?)</t>", System.Text.RegularExpressions.RegexOptions.Singleline);
         static readonly System.Text.RegularExpressions.Regex ReRow = new System.Text.RegularExpressions.Regex(@"<row[^>]*?r=""(\d+)""[^>]*>(.*?)</row>", System.Text.RegularExpressions.RegexOptions.Singleline);
-        static readonly System.Text.RegularExpressions.Regex ReCell = new System.Text.RegularExpressions.Regex(@"<c([^>]*?)r=""([A-Z]+)(\d+)""([^>]*)>(.*?)</c>", System.Text.RegularExpressions.RegexOptions.Singleline);
+        static readonly System.Text.RegularExpressions.Regex ReCell = new System.Text.RegularExpressions.Regex(@"<c([^>]*?)r=""([A-Z]+)(\d+)""([^>]*?)(?:/>|>(.*?)</c>)", System.Text.RegularExpressions.RegexOptions.Singleline);
         static readonly System.Text.RegularExpressions.Regex ReV = new System.Text.RegularExpressions.Regex(@"<v>(.*?)</v>", System.Text.RegularExpressions.RegexOptions.Singleline);
 
         // 关键词 -> 字段 + 口径名。利润表左侧一列带项目名、右侧一列带金额是通行格式。
