@@ -33,7 +33,7 @@ namespace GqDesk
         private DataGridView gTaxMain, gTaxRd, gRisk, gAdj, gLoss;
         private TextBox tbAsk, tbAns;
         private Label lbTaxHead, lbTaxNote;
-        private TaxResult tres;
+        private TaxResult taxResult;
         private bool taxLoading;
         private NumericUpDown[] orgNums = new NumericUpDown[4];
 
@@ -82,7 +82,7 @@ namespace GqDesk
             Controls.Add(tabs);
             Controls.Add(head);
             FormClosed += delegate { if (!main.IsDisposed) main.Go("projects"); };
-            Load_();
+            LoadAll();
         }
 
         private Label Chip(string text, int kind)
@@ -102,7 +102,7 @@ namespace GqDesk
             l.ForeColor = kind == 2 ? Ui.Bad : (kind == 1 ? Ui.Warn : Color.FromArgb(27, 94, 150));
         }
 
-        private void Load_()
+        private void LoadAll()
         {
             if (ent == null) return;
             title.Text = ent.Name;
@@ -235,7 +235,7 @@ namespace GqDesk
             cbSub3.Enabled = list.Length > 0;
             if (list.Length > 0)
             {
-                cbSub3.Items.Add("（未选定）");
+                cbSub3.Items.Add(Ui.NoThird);
                 foreach (var s in list) cbSub3.Items.Add(s);
                 if (prev.Length > 0 && cbSub3.Items.Contains(prev)) cbSub3.SelectedItem = prev;
                 else cbSub3.SelectedIndex = 0;
@@ -294,7 +294,7 @@ namespace GqDesk
             ent.MainBiz = tbBiz.Text.Trim();
             ent.Field1 = NotChosen(cbField) ? "" : cbField.Text;
             ent.Field2 = NotChosen(cbSub) ? "" : cbSub.Text;
-            ent.Field3 = (cbSub3.Enabled && cbSub3.Text != "（未选定）") ? cbSub3.Text : "";
+            ent.Field3 = (cbSub3.Enabled && cbSub3.Text != Ui.NoThird) ? cbSub3.Text : "";
             ent.Stage = cbStage.Text;
             ent.StaffTotal = (int)numTotal.Value;
             ent.StaffTech = (int)numTech.Value;
@@ -452,20 +452,18 @@ namespace GqDesk
             }
             foreach (var f in list)
             {
-                gFin.Rows.Add(new object[] { f.Year.ToString(), Ci(f.MainRev), Ci(f.OtherRev), Ci(f.TotalIncome), Ci(f.Taxfree), Ci(f.NetAssets), Ci(f.TotalAssets) });
-                gRd.Rows.Add(new object[] { f.Year.ToString(), Ci(f.RdPerson), Ci(f.RdDirect), Ci(f.RdDepr), Ci(f.RdIntang), Ci(f.RdDesign), Ci(f.RdDebug), Ci(f.RdOutsource), Ci(f.RdOther), Ci(f.RdDomestic) });
+                gFin.Rows.Add(new object[] { f.Year.ToString(), Ui.M(f.MainRev), Ui.M(f.OtherRev), Ui.M(f.TotalIncome), Ui.M(f.Taxfree), Ui.M(f.NetAssets), Ui.M(f.TotalAssets) });
+                gRd.Rows.Add(new object[] { f.Year.ToString(), Ui.M(f.RdPerson), Ui.M(f.RdDirect), Ui.M(f.RdDepr), Ui.M(f.RdIntang), Ui.M(f.RdDesign), Ui.M(f.RdDebug), Ui.M(f.RdOutsource), Ui.M(f.RdOther), Ui.M(f.RdDomestic) });
             }
             gProj.Rows.Clear();
             foreach (var r in ent.Rds)
-                gProj.Rows.Add(new object[] { r.Year.ToString(), r.Code, r.Name, Ci(r.Cost), r.Note });
+                gProj.Rows.Add(new object[] { r.Year.ToString(), r.Code, r.Name, Ui.M(r.Cost), r.Note });
             gPs.Rows.Clear();
             foreach (var s in ent.Pss)
-                gPs.Rows.Add(new object[] { s.Year.ToString(), s.Code, s.Name, Ci(s.Income), s.Note });
+                gPs.Rows.Add(new object[] { s.Year.ToString(), s.Code, s.Name, Ui.M(s.Income), s.Note });
             Ui.SetRows(gFin, Ui.GetRows(gFin, false));
             FinHint();
         }
-
-        private static string Ci(double v) { return v.ToString("#,##0.00"); }
 
         private void FinHint()
         {
@@ -1496,15 +1494,15 @@ namespace GqDesk
             int before = ent.StaffTech;
             ent.StaffTech = avg;
             Store.Save(ent);
-            LoadProfile_hint();
+            LoadStaffTech();
             RunCheck();
             MessageBox.Show(this, "名册 " + ent.Staff.Count + " 人，在岗月数合计 " + months.ToString("0.#") + "，折算月平均数 " + avg
                 + " 人。\n科技人员数已由 " + before + " 改为 " + avg + "，职工总数仍需在档案页核对。", "已回填");
         }
 
-        private void LoadProfile_hint()
+        private void LoadStaffTech()
         {
-            numTech.Value = Math.Min(numTech.Maximum, (decimal)ent.StaffTech);
+            numTech.Value = Math.Min(numTech.Maximum, ent.StaffTech);
             StaffHint();
         }
 
@@ -1886,19 +1884,19 @@ namespace GqDesk
             numPrepaid.Value = (decimal)Math.Min((double)numPrepaid.Maximum, Math.Max(0d, t.Prepaid));
             taxLoading = false;
 
-            tres = Tax.Calc(ent, year);
-            Ui.SetRows(gTaxMain, tres.Rows);
-            Ui.SetRows(gTaxRd, tres.RdRows);
+            taxResult = Tax.Calc(ent, year);
+            Ui.SetRows(gTaxMain, taxResult.Rows);
+            Ui.SetRows(gTaxRd, taxResult.RdRows);
             var risks = new List<string[]>();
-            foreach (TaxRisk r in tres.Risks) risks.Add(new[] { r.Mark, r.Title, r.Detail });
+            foreach (TaxRisk r in taxResult.Risks) risks.Add(new[] { r.Mark, r.Title, r.Detail });
             Ui.SetRows(gRisk, risks);
             Ui.SetRows(gAdj, AdjRows(t));
             var losses = new List<string[]>();
             foreach (LossRow l in t.Losses) losses.Add(new[] { l.Year.ToString(), Ui.M(l.Amount), Ui.M(l.Used) });
             Ui.SetRows(gLoss, losses);
 
-            if (tres.Ok)
-                lbTaxHead.Text = "利润总额 " + Tax.M(tres.ProfitTotal) + "\u3000应纳税所得额 " + Tax.M(tres.Taxable) + "\u3000应补（退）" + Tax.M(tres.Settle) + " 元";
+            if (taxResult.Ok)
+                lbTaxHead.Text = "利润总额 " + Tax.M(taxResult.ProfitTotal) + "\u3000应纳税所得额 " + Tax.M(taxResult.Taxable) + "\u3000应补（退）" + Tax.M(taxResult.Settle) + " 元";
             else
                 lbTaxHead.Text = "还没有可用的财务数据";
             lbTaxNote.Text = "口径版本 2026.12.1。行次按 A100000（33 行版）编排，仅供内部测算；各地电子税务局当年版本的填报口径如有微调，以系统提示为准。加计比例 "
@@ -2014,11 +2012,11 @@ namespace GqDesk
             string q = (tbAsk.Text ?? "").Trim();
             if (q.Length == 0) return;
             int year = TaxYearSel();
-            if (tres == null) tres = Tax.Calc(ent, year);
+            if (taxResult == null) taxResult = Tax.Calc(ent, year);
             tbAns.Text = "（正在问…）";
             Application.DoEvents();
             string err;
-            string ans = Ai.AskTax(ent, tres, q, out err);
+            string ans = Ai.AskTax(ent, taxResult, q, out err);
             if (ans != null && ans.Trim().Length > 0)
             {
                 tbAns.Text = ans.Trim();
@@ -2026,7 +2024,7 @@ namespace GqDesk
             }
             else
             {
-                string rule = TaxRules.Lookup(q, tres);
+                string rule = TaxRules.Lookup(q, taxResult);
                 tbAns.Text = "【情况说明】AI 接口这次没通：" + (err ?? "未配置密钥")
                     + "\r\n下面是规则库里能直接给的口径，够用的部分先用；要连贯的分析，在「AI 设置」里配上密钥再问一次。\r\n\r\n" + rule;
             }
