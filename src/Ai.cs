@@ -213,11 +213,9 @@ namespace GqDesk
                 var obj = js.Deserialize<Dictionary<string, object>>(txt);
                 object ch;
                 if (obj == null || !obj.TryGetValue("choices", out ch)) return "返回里没有 choices";
-                object[] arr = null;
                 var il = ch as System.Collections.IList;
-                if (il != null && il.Count > 0) arr = new object[] { il[0] };
-                if (arr == null || arr.Length == 0) return "返回的 choices 是空的";
-                var c0 = arr[0] as Dictionary<string, object>;
+                if (il == null || il.Count == 0) return "返回的 choices 是空的";
+                var c0 = il[0] as Dictionary<string, object>;
                 if (c0 == null) return "choices 结构不对";
                 object msg;
                 if (!c0.TryGetValue("message", out msg)) return "没有 message";

@@ -50,8 +50,8 @@ namespace GqDesk
             l4.Location = new Point(478, 208);
             temp = new NumericUpDown();
             temp.Font = Ui.F(9.5f);
-            temp.DecimalPlaces = 2; temp.Increment = (decimal)0.05;
-            temp.Minimum = 0; temp.Maximum = (decimal)1.2;
+            temp.DecimalPlaces = 2; temp.Increment = 0.05m;
+            temp.Minimum = 0; temp.Maximum = 1.2m;
             temp.Value = (decimal)Ai.Cfg.Temperature;
             temp.Location = new Point(478, 226); temp.Width = 80;
 

@@ -327,8 +327,7 @@ namespace GqDesk
             if (list.Count > 0)
             {
                 var floor = (int)(list[0].Score * 0.45); // 最高分×45% 门槛
-                int floor2 = floor;
-                list.RemoveAll(p => p.Score < floor2);
+                list.RemoveAll(p => p.Score < floor);
             }
             if (list.Count > max) list.RemoveRange(max, list.Count - max);
             return list;

@@ -23,11 +23,11 @@ namespace GqDesk
             foreach (var p in picks)
                 list.Items.Add(p.Code + "　" + (p.L3.Length > 0 ? p.L3 : p.L2) + "　· " + p.Top + "／" + p.L2 + "　（" + p.Score + "）");
             if (list.Items.Count > 0) list.SelectedIndex = 0;
-            list.DoubleClick += (s2, e2) => Accept(picks);
+            list.DoubleClick += (s, e) => Accept(picks);
             var ok = Ui.Btn("采纳这条", false); ok.Location = new Point(16, 362); ok.Width = 130;
-            ok.Click += (s2, e2) => Accept(picks);
+            ok.Click += (s, e) => Accept(picks);
             var cancel = Ui.Btn("取消", true); cancel.Location = new Point(156, 362);
-            cancel.Click += (s2, e2) => { DialogResult = DialogResult.Cancel; Close(); };
+            cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(tip); Controls.Add(cur); Controls.Add(list); Controls.Add(ok); Controls.Add(cancel);
             Ui.FitDialog(this);
         }
@@ -80,21 +80,20 @@ namespace GqDesk
             if (col == 1) y += 50;
             var foot = new Panel(); foot.Height = 52; foot.Dock = DockStyle.Bottom;
             var ok = Ui.Btn("确定", false); ok.Location = new Point(16, 10); ok.Width = 120;
-            ok.Click += (s2, e2) => Collect();
+            ok.Click += (s, e) => Collect();
             var cancel = Ui.Btn("取消", true); cancel.Location = new Point(146, 10); cancel.Width = 100;
-            cancel.Click += (s2, e2) => { DialogResult = DialogResult.Cancel; Close(); };
+            cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             foot.Controls.Add(ok); foot.Controls.Add(cancel);
             body.Dock = DockStyle.Fill;
             Controls.Add(body); Controls.Add(foot);
             int ideal = y + 52 + 52;
-            var wa0 = Ui.WorkArea(null);
-            ClientSize = new Size(720, Math.Min(ideal, wa0.Height - 60));
+            ClientSize = new Size(720, Math.Min(ideal, Ui.WorkArea(null).Height - 60));
             Ui.FitDialog(this);
         }
         private void Collect()
         {
             Values.Clear();
-            foreach (var kk in keys) Values[kk] = boxes.ContainsKey(kk) ? boxes[kk].Text : "";
+            foreach (var k in keys) Values[k] = boxes.ContainsKey(k) ? boxes[k].Text : "";
             DialogResult = DialogResult.OK; Close();
         }
     }
