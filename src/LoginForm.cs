@@ -28,8 +28,8 @@ namespace GqDesk
             pwBox = Ui.Txt("", 350); pwBox.Location = new Point(36, 170); pwBox.UseSystemPasswordChar = true;
             pwBox.KeyDown += delegate(object o, KeyEventArgs k) { if (k.KeyCode == Keys.Return) DoLogin(); };
             msg = new Label(); msg.Font = Ui.F(8.5f); msg.ForeColor = Ui.Muted; msg.Location = new Point(36, 200); msg.Size = new Size(360, 34);
-            foreach (Account w in Store.Accounts())
-            { if (w.Name == "admin" && w.MustChange) msg.Text = "首次登录：admin / Gq@2026，登录后请立即改口令"; }
+            foreach (Account a in Store.Accounts())
+            { if (a.Name == "admin" && a.MustChange) msg.Text = "首次登录：admin / Gq@2026，登录后请立即改口令"; }
 
             Button go = Ui.Btn("登 录", false); go.Location = new Point(36, 240); go.Width = 350; go.Height = 38;
             go.Click += delegate { DoLogin(); };

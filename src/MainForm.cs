@@ -56,12 +56,12 @@ namespace GqDesk
         {
             var b = new Button { Text = "   " + text, TextAlign = ContentAlignment.MiddleLeft, Font = Ui.F(9.5f), FlatStyle = FlatStyle.Flat, Height = 38, Width = 178, Left = 16, Top = top, Cursor = Cursors.Hand };
             b.FlatAppearance.BorderSize = 0; b.Tag = false;
-            b.Click += (s, e) => Go(TagOf(b));
+            b.Click += (s, e) => Go(KeyOf(b));
             SetNav(b, false);
             return b;
         }
 
-        string TagOf(Button b)
+        string KeyOf(Button b)
         {
             if (b == navProjects) return "projects"; if (b == navUsers) return "users"; if (b == navUpdate) return "update"; return "about";
         }

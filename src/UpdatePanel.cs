@@ -99,13 +99,13 @@ namespace GqDesk
                 f.Text = "设置规则发布源"; f.FormBorderStyle = FormBorderStyle.FixedDialog; f.StartPosition = FormStartPosition.CenterParent;
                 f.MaximizeBox = false; f.MinimizeBox = false; f.ClientSize = new Size(560, 196); f.Font = Ui.F(9);
                 var l1 = new Label(); l1.Text = "规则清单地址（manifest.json 的完整 URL）：";
-                l1.Location = new System.Drawing.Point(16, 16); l1.AutoSize = true; f.Controls.Add(l1);
-                var tb = new TextBox(); tb.Location = new System.Drawing.Point(16, 42); tb.Width = 524; tb.Text = Sync.ManifestUrl; f.Controls.Add(tb);
-                var hint = new Label(); hint.Location = new System.Drawing.Point(16, 76); hint.Size = new System.Drawing.Size(524, 62);
+                l1.Location = new Point(16, 16); l1.AutoSize = true; f.Controls.Add(l1);
+                var tb = new TextBox(); tb.Location = new Point(16, 42); tb.Width = 524; tb.Text = Sync.ManifestUrl; f.Controls.Add(tb);
+                var hint = new Label(); hint.Location = new Point(16, 76); hint.Size = new Size(524, 62);
                 hint.ForeColor = Color.FromArgb(96, 96, 96);
                 hint.Text = "例：https://update.example/manifest.json\r\n留空＝纯离线，程序照常用本地规则；填了以后点“立即检查更新”才会联网比对版本。\r\n只下发口径包与体裁包，企业档案不会上传。";
                 f.Controls.Add(hint);
-                var ok = new Button(); ok.Text = "保存"; ok.Location = new System.Drawing.Point(360, 148); ok.Width = 86;
+                var ok = new Button(); ok.Text = "保存"; ok.Location = new Point(360, 148); ok.Width = 86;
                 ok.Click += delegate
                 {
                     var v = (tb.Text ?? "").Trim();
@@ -116,7 +116,7 @@ namespace GqDesk
                     f.DialogResult = DialogResult.OK; f.Close();
                 };
                 f.Controls.Add(ok);
-                var no = new Button(); no.Text = "取消"; no.Location = new System.Drawing.Point(454, 148); no.Width = 86; no.DialogResult = DialogResult.Cancel; f.Controls.Add(no);
+                var no = new Button(); no.Text = "取消"; no.Location = new Point(454, 148); no.Width = 86; no.DialogResult = DialogResult.Cancel; f.Controls.Add(no);
                 f.AcceptButton = ok; f.CancelButton = no;
                 if (f.ShowDialog(this) == DialogResult.OK)
                 { Sync.Init(); Reload(); MessageBox.Show(this, Sync.Configured ? "已设置：" + Sync.ManifestUrl : "已设为纯离线模式。", "更新源", MessageBoxButtons.OK, MessageBoxIcon.Information); }

@@ -25,9 +25,9 @@ namespace GqDesk
             cbRole = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Ui.F(9.5f), Width = 110, Location = new Point(360, 6) };
             cbRole.Items.Add("经办人"); cbRole.Items.Add("管理员"); cbRole.SelectedIndex = 0;
             var add = Ui.Btn("建账号", false); add.Location = new Point(482, 4); add.Click += (s, e) => AddUser();
-            var pwda = Ui.Btn("重置口令", true); pwda.Location = new Point(586, 4); pwda.Click += (s, e) => ResetPw();
+            var reset = Ui.Btn("重置口令", true); reset.Location = new Point(586, 4); reset.Click += (s, e) => ResetPw();
             var tog = Ui.Btn("停用／启用", true); tog.Location = new Point(690, 4); tog.Click += (s, e) => Toggle();
-            addBar.Controls.Add(tbName); addBar.Controls.Add(tbPw); addBar.Controls.Add(cbRole); addBar.Controls.Add(add); addBar.Controls.Add(pwda); addBar.Controls.Add(tog);
+            addBar.Controls.Add(tbName); addBar.Controls.Add(tbPw); addBar.Controls.Add(cbRole); addBar.Controls.Add(add); addBar.Controls.Add(reset); addBar.Controls.Add(tog);
 
             // 操作日志在下半区（管理员可见）
             log = new TextBox
