@@ -157,7 +157,7 @@ namespace GqDesk {
     }
 
     /// 把引擎的结果转成 OcrLine，框点取外接矩形。
-    static List<OcrLine> Convert(OCRResult r) {
+    static List<OcrLine> ToLines(OCRResult r) {
       List<OcrLine> o = new List<OcrLine>();
       if (r == null || r.TextBlocks == null) return o;
       foreach (TextBlock tb in r.TextBlocks) {
@@ -182,13 +182,13 @@ namespace GqDesk {
     /// 读一个图片文件。
     public static List<OcrLine> Read(string imageFile) {
       if (!File.Exists(imageFile)) throw new Exception("找不到图片：" + imageFile);
-      try { Ensure(); OCRResult r = engine.DetectText(imageFile); return Convert(r); }
+      try { Ensure(); return ToLines(engine.DetectText(imageFile)); }
       catch (Exception ex) { lastError = ex.Message + (ex.InnerException == null ? "" : " / " + ex.InnerException.Message); throw; }
     }
 
     /// 直接读一张位图，不经过磁盘。
     public static List<OcrLine> Read(Bitmap bmp) {
-      try { Ensure(); OCRResult r = engine.DetectText(bmp); return Convert(r); }
+      try { Ensure(); return ToLines(engine.DetectText(bmp)); }
       catch (Exception ex) { lastError = ex.Message + (ex.InnerException == null ? "" : " / " + ex.InnerException.Message); throw; }
     }
 
@@ -284,13 +284,13 @@ namespace GqDesk {
               else {
                 string d = Path.GetDirectoryName(p);
                 if (!string.IsNullOrEmpty(d)) Directory.CreateDirectory(d);
-                ZipFileExtensions.ExtractToFile(e, p, true);
+                e.ExtractToFile(p, true);
               }
             }
           }
         } else if (ext == ".exe") {
           // 静默安装到本目录
-          string target = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(new[] { '\\' });
+          string target = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
           using (Process pr = Process.Start(new ProcessStartInfo(file, "/S /dir=\"" + target + "\"") { UseShellExecute = false })) {
             pr.WaitForExit(300000);
             if (pr.ExitCode != 0) { err = "扩展包安装器返回 " + pr.ExitCode + "，看 %TEMP%\\gq-ocrpack.log"; return false; }

@@ -37,12 +37,12 @@ namespace GqDesk {
     /// 八科目实际发生额
     [ScriptIgnore] public double RdActual { get { return RdPerson + RdDirect + RdDepr + RdIntang + RdDesign + RdDebug + RdOutsource + RdOther; } }
     /// 认定口径：委托外部按 80% 计；其他费用不超过研发总额的 20%
-    [ScriptIgnore] public double RdCounted { get { return Five + RdOtherCounted; } }
+    [ScriptIgnore] public double RdCounted { get { return RestCounted + RdOtherCounted; } }
     /// 其他费用的计入额：限额＝其余计入额÷(1−20%)×20%
     [ScriptIgnore] public double RdOtherCounted {
-      get { return Rules.OtherCap >= 1 ? RdOther : System.Math.Min(RdOther, Five * Rules.OtherCap / (1 - Rules.OtherCap)); }
+      get { return Rules.OtherCap >= 1 ? RdOther : System.Math.Min(RdOther, RestCounted * Rules.OtherCap / (1 - Rules.OtherCap)); }
     }
-    double Five { get { return RdPerson + RdDirect + RdDepr + RdIntang + RdDesign + RdDebug + RdOutsource * Rules.OutsourceRate; } }
+    double RestCounted { get { return RdPerson + RdDirect + RdDepr + RdIntang + RdDesign + RdDebug + RdOutsource * Rules.OutsourceRate; } }
   }
   public class IpItem {
     public string Kind { get; set; }        // "I" / "II"

@@ -27,7 +27,7 @@ namespace GqDesk
                 try
                 {
                     string n = new AssemblyName(e.Name).Name;
-                    string p = Path.Combine(PadOcr(), n + ".dll");
+                    string p = Path.Combine(OcrDir(), n + ".dll");
                     if (File.Exists(p)) return Assembly.LoadFrom(p);
                 }
                 catch { }
@@ -80,13 +80,13 @@ namespace GqDesk
                     {
                         var bmp = new System.Drawing.Bitmap(mf.Width, mf.Height);
                         mf.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, mf.Width, mf.Height));
-                        string shot = System.IO.Path.Combine(Store.DataDir, "form.png");
+                        string shot = Path.Combine(Store.DataDir, "form.png");
                         bmp.Save(shot, System.Drawing.Imaging.ImageFormat.Png);
                         bmp.Dispose();
                     }
                     catch (Exception ex)
                     {
-                        System.IO.File.AppendAllText(System.IO.Path.Combine(Store.DataDir, "bounds.txt"),
+                        File.AppendAllText(Path.Combine(Store.DataDir, "bounds.txt"),
                             "shot fail: " + ex.Message + "\r\n", System.Text.Encoding.UTF8);
                     }
                     mf.Close();
@@ -96,7 +96,7 @@ namespace GqDesk
         }
 
         // OCR 组件放在 exe 旁边的 ocr 文件夹里，依赖的程序集从这里解析
-        static string PadOcr()
+        static string OcrDir()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ocr");
         }
@@ -332,12 +332,11 @@ namespace GqDesk
                 var entries = new List<System.IO.Compression.ZipArchiveEntry>();
                 for (int i = 1; i < 30; i++)
                 {
-                    var e2 = z.GetEntry("xl/worksheets/sheet" + i + ".xml");
-                    if (e2 != null) entries.Add(e2);
+                    var e = z.GetEntry("xl/worksheets/sheet" + i + ".xml");
+                    if (e != null) entries.Add(e);
                 }
-                foreach (var se in entries)
+                foreach (var entry in entries)
                 {
-                    var entry = se;
                     using (var r = new StreamReader(entry.Open(), System.Text.Encoding.UTF8))
                     {
                         sheets.Add(r.ReadToEnd());
@@ -381,15 +380,15 @@ namespace GqDesk
                     }
                     else if (attrs.Contains("t=\"inlineStr\"") || attrs.Contains("t=\"str\""))
                     {
-                        var ms = System.Text.RegularExpressions.Regex.Match(inner, @"<t[^>]*>(.*?)</t>", System.Text.RegularExpressions.RegexOptions.Singleline);
-                        val = ms.Success ? Unesc(ms.Groups[1].Value) : ((mv.Success) ? Unesc(mv.Groups[1].Value) : "");
+                        var ms = ReT.Match(inner);
+                        val = ms.Success ? Unesc(ms.Groups[1].Value) : (mv.Success ? Unesc(mv.Groups[1].Value) : "");
                     }
                     else val = mv.Success ? mv.Groups[1].Value : "";
                     rowd[col] = val;
                 }
                 cells[r] = rowd;
             }
-            var rows2 = new List<string[]>();
+            var rows = new List<string[]>();
             int maxc = 0;
             foreach (var kv in cells) foreach (var k in kv.Value.Keys) if (k > maxc) maxc = k;
             foreach (var kv in cells)
@@ -397,9 +396,9 @@ namespace GqDesk
                 var arr = new string[maxc + 1];
                 for (int i = 0; i <= maxc; i++) arr[i] = "";
                 foreach (var kv2 in kv.Value) arr[kv2.Key] = kv2.Value;
-                rows2.Add(arr);
+                rows.Add(arr);
             }
-            return rows2;
+            return rows;
         }
 
         static List<string[]> ReadCsv(string path)

@@ -188,8 +188,7 @@ namespace GqDesk
       try
       {
         string txt = File.ReadAllText(AccountFile, Encoding.UTF8);
-        string s = txt.TrimStart();
-        if (s.StartsWith("[")) return ser.Deserialize<List<Account>>(txt) ?? new List<Account>();
+        if (txt.TrimStart().StartsWith("[")) return ser.Deserialize<List<Account>>(txt) ?? new List<Account>();
         var one = ser.Deserialize<Account>(txt);
         var list = new List<Account>();
         if (one != null) list.Add(one);
@@ -331,8 +330,8 @@ namespace GqDesk
         if (File.Exists(StateFile))
         {
           var s = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(StateFile, Encoding.UTF8));
-          object v2;
-          if (s != null && s.TryGetValue("lastCheck", out v2) && v2 != null) LastCheck = v2.ToString();
+          object v;
+          if (s != null && s.TryGetValue("lastCheck", out v) && v != null) LastCheck = v.ToString();
         }
       }
       catch { }
@@ -401,12 +400,12 @@ namespace GqDesk
           if (!Validate(json)) { message = "规则包内容非法，已放弃这一版。"; return false; }
           // 旧版留作 rule.prev.json，新版走 .tmp 落盘后立即重载
           if (!Directory.Exists(RuleDir)) Directory.CreateDirectory(RuleDir);
-          string best = Path.Combine(RuleDir, "rule.json");
-          if (File.Exists(best)) File.Copy(best, Path.Combine(RuleDir, "rule.prev.json"), true);
-          string tmp = best + ".tmp";
+          string cur = Path.Combine(RuleDir, "rule.json");
+          if (File.Exists(cur)) File.Copy(cur, Path.Combine(RuleDir, "rule.prev.json"), true);
+          string tmp = cur + ".tmp";
           File.WriteAllText(tmp, json, new UTF8Encoding(false));
-          if (File.Exists(best)) File.Delete(best);
-          File.Move(tmp, best);
+          if (File.Exists(cur)) File.Delete(cur);
+          File.Move(tmp, cur);
           Rules.Load();
           Store.Log(Store.CurrentUser, "规则更新", Rules.Version + "：" + Rules.Note);
           changed = true;
@@ -416,12 +415,12 @@ namespace GqDesk
         if (genreUrl.Length > 0 && newGenre.Length > 0 && newGenre != Genre.Version)
         {
           if (!Allowed(genreUrl)) { message = "体裁包地址不在白名单内，已拒绝。"; return false; }
-          byte[] blb = GetBytes(genreUrl, 20000);
-          if (genreSha.Length > 0 && !String.Equals(Sha256(blb), genreSha, StringComparison.OrdinalIgnoreCase))
+          byte[] genreBlob = GetBytes(genreUrl, 20000);
+          if (genreSha.Length > 0 && !String.Equals(Sha256(genreBlob), genreSha, StringComparison.OrdinalIgnoreCase))
           { message = "体裁包校验不通过，继续用本地这一版。"; }
           else
           {
-            Genre.Save(new UTF8Encoding(false).GetString(blb), newGenre);
+            Genre.Save(new UTF8Encoding(false).GetString(genreBlob), newGenre);
             message = (message.Length > 0 ? message + "\n" : "") + "体裁已更新到 " + newGenre + "。";
             changed = true;
           }
@@ -432,7 +431,7 @@ namespace GqDesk
                   + (appUrl.Length > 0 ? "：" + appUrl : "") + "，装新安装包即可，数据不动。";
         }
         if (message.Length == 0) message = "已是最新（规则 " + Rules.Version + "，程序 " + AppVersion + "）。";
-        LastCheck = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        LastCheck = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         LastResult = message;
         try
         {
@@ -446,7 +445,7 @@ namespace GqDesk
       catch (Exception e)
       {
         message = "检查更新失败（" + e.Message + "），继续用本地规则，不影响干活。";
-        LastCheck = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        LastCheck = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         LastResult = message;
         return false;
       }
@@ -489,7 +488,6 @@ namespace GqDesk
     /// <summary>规则包要么 Rules.Apply 通过，要么至少是带 version 的 JSON</summary>
     static bool Validate(string txt)
     {
-      string def = Rules.DefaultJson();
       return Rules.Apply(txt) || TryParseOnly(txt);
     }
 
