@@ -13,7 +13,7 @@ namespace GqDesk
     public static partial class Docs
     {
         // 没有的字段就留空——模板里这些都是表格，留空显示为空格。
-        private const string TODO = "";
+        private const string Blank = "";
 
         /// <summary>每出一份 PDF 回报一次进度。</summary>
         public static Action<string> Step;
@@ -28,7 +28,7 @@ namespace GqDesk
 
         private static string T(string s)   // 表格单元格
         {
-            if (string.IsNullOrWhiteSpace(s)) return TODO;
+            if (string.IsNullOrWhiteSpace(s)) return Blank;
             return H(s.Trim()).Replace("\r\n", "<br>").Replace("\n", "<br>");
         }
 
@@ -108,8 +108,8 @@ namespace GqDesk
             Directory.CreateDirectory(dir);
             var stem = name.EndsWith(".html", StringComparison.OrdinalIgnoreCase)
                 ? name.Substring(0, name.Length - 5) : name;
-            var html64 = Path.Combine(dir, name);
-            File.WriteAllText(html64, html, new UTF8Encoding(true));
+            var htmlPath = Path.Combine(dir, name);
+            File.WriteAllText(htmlPath, html, new UTF8Encoding(true));
 
             string docxPath = null;
             if (OutDocx)
@@ -130,13 +130,13 @@ namespace GqDesk
             {
                 try
                 {
-                    if (!Pdf.Make(docxPath, html64, Path.Combine(dir, stem + ".pdf")))
+                    if (!Pdf.Make(docxPath, htmlPath, Path.Combine(dir, stem + ".pdf")))
                         Fail.Add(stem + ".pdf：" + Pdf.How);
                 }
                 catch (Exception ex) { Fail.Add(stem + ".pdf：" + ex.Message); }
                 if (Step != null) Step(stem + "　" + Pdf.How);
             }
-            return html64;
+            return htmlPath;
         }
 
         // ======================================================================
@@ -158,14 +158,14 @@ namespace GqDesk
                 + "<th style='width:15%'>起止时间</th><th style='width:9%'>负责人</th><th style='width:6%'>人数</th>"
                 + "<th style='width:12%'>预算(万元)</th><th style='width:12%'>实际(万元)</th><th style='width:8%'>状态</th></tr>");
             if (e.Rds.Count == 0)
-                sb.AppendLine("<tr><td colspan='9' class='c'>" + TODO + " 尚无研发项目，先在“出卷”页录入 RD 表。</td></tr>");
+                sb.AppendLine("<tr><td colspan='9' class='c'>" + Blank + " 尚无研发项目，先在“出卷”页录入 RD 表。</td></tr>");
             int i = 1;
             foreach (var r in e.Rds)
             {
                 sb.AppendLine("<tr><td class='c'>" + (i++) + "</td><td class='c'>" + T(r.Code) + "</td><td>" + T(r.Name)
                     + "</td><td class='c'>" + T(When(r)) + "</td><td class='c'>" + T(r.Leader) + "</td><td class='c'>"
-                    + (r.Members > 0 ? r.Members.ToString() : TODO) + "</td><td class='r'>" + (r.Budget > 0 ? W(r.Budget) : TODO)
-                    + "</td><td class='r'>" + (r.Cost > 0 ? W(r.Cost) : TODO) + "</td><td class='c'>" + H(r.Status) + "</td></tr>");
+                    + (r.Members > 0 ? r.Members.ToString() : Blank) + "</td><td class='r'>" + (r.Budget > 0 ? W(r.Budget) : Blank)
+                    + "</td><td class='r'>" + (r.Cost > 0 ? W(r.Cost) : Blank) + "</td><td class='c'>" + H(r.Status) + "</td></tr>");
             }
             sb.AppendLine("</table>");
 
@@ -177,7 +177,7 @@ namespace GqDesk
             sb.AppendLine("<tr><td>" + e.Rds.Count + " 个项目</td><td class='r'>" + W(budget) + "</td><td class='r'>" + W(cost)
                 + "</td><td>" + (budget > 0 ? (cost > budget
                     ? "实际超预算 " + W(cost - budget) + " 万元，需在结题报告中说明原因。"
-                    : "实际低于预算 " + W(budget - cost) + " 万元，属于正常结余。") : TODO) + "</td></tr></table>");
+                    : "实际低于预算 " + W(budget - cost) + " 万元，属于正常结余。") : Blank) + "</td></tr></table>");
 
             // 与辅助账核对——账表不一致是现场核查最常见的失分点
             var years = Calc.Last3(e);
@@ -191,16 +191,16 @@ namespace GqDesk
             return Write(dir, "01_研发项目RD表.html", Shell("研发项目（RD）汇总表", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
-        private static string WhenX(RdItem r)
+        private static string WhenOngoing(RdItem r)
         {
             if (string.IsNullOrEmpty(r.StartDate) && string.IsNullOrEmpty(r.EndDate)) return "";
             if (string.IsNullOrEmpty(r.EndDate)) return r.StartDate + " 起（在研）";
-            return (r.StartDate ?? TODO) + " 至 " + (r.EndDate ?? TODO);
+            return (r.StartDate ?? Blank) + " 至 " + (r.EndDate ?? Blank);
         }
         private static string When(RdItem r)
         {
             if (string.IsNullOrEmpty(r.StartDate) && string.IsNullOrEmpty(r.EndDate)) return "";
-            return (r.StartDate ?? TODO) + " 至 " + (r.EndDate ?? TODO);
+            return (r.StartDate ?? Blank) + " 至 " + (r.EndDate ?? Blank);
         }
 
         // ======================================================================
@@ -208,20 +208,20 @@ namespace GqDesk
         // ======================================================================
         public static string RdPsSheet(Enterprise e, string dir)
         {
-            int[] w0 = { 8, 40, 20, 40, 32, 26, 24 };
-            var r0 = new List<Xlsx.Row>();
-            r0.Add(new Xlsx.Row(1, "序号", "项目名称", "起止时间", "参与人员", "关联的知识产权", "关联的PS", "备注"));
+            int[] widths = { 8, 40, 20, 40, 32, 26, 24 };
+            var rows = new List<Xlsx.Row>();
+            rows.Add(new Xlsx.Row(1, "序号", "项目名称", "起止时间", "参与人员", "关联的知识产权", "关联的PS", "备注"));
             int k = 0;
             foreach (var r in e.Rds)
             {
                 k++;
                 var staffs = Team(e, r);
                 var names = new List<string>();
-                foreach (var s in staffs) names.Add(s.Name ?? TODO);
-                r0.Add(new Xlsx.Row(2,
+                foreach (var s in staffs) names.Add(s.Name ?? Blank);
+                rows.Add(new Xlsx.Row(2,
                     k.ToString(),
-                    r.Name ?? TODO,
-                    WhenX(r),
+                    r.Name ?? Blank,
+                    WhenOngoing(r),
                     string.Join("、", names.ToArray()),
                     IpOfRd(e, r),
                     PsOfRd(e, r),
@@ -229,41 +229,41 @@ namespace GqDesk
                         ? "注意：\n1、所有材料提供彩色扫描件或电子版。\n2、相邻项目之间不能用同一家客户的销售合同、发票。\n3、每个项目材料单独放一个文件夹，齐全后打包。"
                         : ""));
             }
-            if (k == 0) r0.Add(new Xlsx.Row(2, "—", "", "", "", "", "", ""));
+            if (k == 0) rows.Add(new Xlsx.Row(2, "—", "", "", "", "", "", ""));
 
             string condRange = k > 1 ? "G2:G" + (k + 1) : null;
-            for (int i = 0; i < 2; i++) r0.Add(new Xlsx.Row(0, "", "", "", "", "", "", ""));
-            r0.Add(new Xlsx.Row(1, "PS编号", "主要产品（服务）", "对应 RD 项目", "关联知识产权", "上年度收入（万元）", "主要客户／应用", "备注"));
+            for (int i = 0; i < 2; i++) rows.Add(new Xlsx.Row(0, "", "", "", "", "", "", ""));
+            rows.Add(new Xlsx.Row(1, "PS编号", "主要产品（服务）", "对应 RD 项目", "关联知识产权", "上年度收入（万元）", "主要客户／应用", "备注"));
             int m = 0;
             foreach (var ps in e.Pss)
             {
                 m++;
-                r0.Add(new Xlsx.Row(2,
+                rows.Add(new Xlsx.Row(2,
                     ps.Code ?? ("PS" + m.ToString("00")),
-                    ps.Name ?? TODO,
-                    ps.RdCodes ?? TODO,
-                    ps.IpNames ?? TODO,
-                    ps.Income > 0 ? (ps.Income / 10000).ToString("N2") : TODO,   // 元→万元；空留空
-                    ps.Customer ?? TODO,
-                    TODO));
+                    ps.Name ?? Blank,
+                    ps.RdCodes ?? Blank,
+                    ps.IpNames ?? Blank,
+                    ps.Income > 0 ? W(ps.Income) : Blank,   // 元→万元；空留空
+                    ps.Customer ?? Blank,
+                    Blank));
             }
-            if (m == 0) r0.Add(new Xlsx.Row(2, "—", "", "", "", "", "", ""));
+            if (m == 0) rows.Add(new Xlsx.Row(2, "—", "", "", "", "", "", ""));
 
-            string p0 = Path.Combine(dir, "06_RD与PS关联表.xlsx");
-            Xlsx.Save(p0, "RD、PS", w0, r0, condRange);
+            string path = Path.Combine(dir, "06_RD与PS关联表.xlsx");
+            Xlsx.Save(path, "RD、PS", widths, rows, condRange);
 
             if (OutPdf)
             {
                 try
                 {
                     if (Cancel != null && Cancel()) throw new OperationCanceledException();
-                    if (!Pdf.FromXlsx(p0, Path.Combine(dir, "06_RD与PS关联表.pdf")))
+                    if (!Pdf.FromXlsx(path, Path.Combine(dir, "06_RD与PS关联表.pdf")))
                         Fail.Add("06_RD与PS关联表.pdf：" + Pdf.How);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { Fail.Add("06_RD与PS关联表.pdf：" + ex.Message); }
             }
-            return p0;
+            return path;
         }
 
         // 关联到本项目的各 PS 的知识产权，拆分去重后聚合
@@ -306,13 +306,13 @@ namespace GqDesk
             sb.AppendLine("<table><tr><th style='width:7%'>序号</th><th style='width:13%'>编号</th><th>产品（服务）名称</th>"
                 + "<th style='width:18%'>对应 RD</th><th style='width:18%'>上年度收入(万元)</th><th>支撑知识产权</th></tr>");
             if (e.Pss.Count == 0)
-                sb.AppendLine("<tr><td colspan='6' class='c'>" + TODO + " 尚无产品，先在“出卷”页录入 PS 表。</td></tr>");
+                sb.AppendLine("<tr><td colspan='6' class='c'>" + Blank + " 尚无产品，先在“出卷”页录入 PS 表。</td></tr>");
             int i = 1; double income = 0;
             foreach (var p in e.Pss)
             {
                 income += p.Income;
                 sb.AppendLine("<tr><td class='c'>" + (i++) + "</td><td class='c'>" + T(p.Code) + "</td><td>" + T(p.Name)
-                    + "</td><td class='c'>" + T(p.RdCodes) + "</td><td class='r'>" + (p.Income > 0 ? W(p.Income) : TODO)
+                    + "</td><td class='c'>" + T(p.RdCodes) + "</td><td class='r'>" + (p.Income > 0 ? W(p.Income) : Blank)
                     + "</td><td>" + T(p.IpNames) + "</td></tr>");
             }
             sb.AppendLine("</table>");
@@ -323,7 +323,7 @@ namespace GqDesk
             sb.AppendLine("<tr><th style='width:33%'>口径</th><th style='width:25%'>金额(万元)</th><th>说明</th></tr>");
             sb.AppendLine("<tr><td>近一年高新技术产品（服务）收入</td><td class='r'>" + W(income) + "</td><td>PS 表合计；须有对应合同、发票、检测报告支撑</td></tr>");
             sb.AppendLine("<tr><td>近一年总收入</td><td class='r'>" + W(total) + "</td><td>近一年主营业务收入</td></tr>");
-            sb.AppendLine("<tr><td>占比</td><td class='r'>" + (total > 0 ? (income / total * 100).ToString("0.00") + "%" : TODO) + "</td><td>门槛 60%</td></tr></table>");
+            sb.AppendLine("<tr><td>占比</td><td class='r'>" + (total > 0 ? (income / total * 100).ToString("0.00") + "%" : Blank) + "</td><td>门槛 60%</td></tr></table>");
             return Write(dir, "02_高新技术产品PS表.html", Shell("高新技术产品（服务）汇总表", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
@@ -338,7 +338,7 @@ namespace GqDesk
                 + "<th style='width:12%'>学历</th><th style='width:13%'>职称</th><th style='width:16%'>入职时间</th>"
                 + "<th style='width:13%'>当年在岗月数</th><th>参与研发项目编号</th></tr>");
             if (e.Staff.Count == 0)
-                sb.AppendLine("<tr><td colspan='8' class='c'>" + TODO + " 尚无研发人员名册。</td></tr>");
+                sb.AppendLine("<tr><td colspan='8' class='c'>" + Blank + " 尚无研发人员名册。</td></tr>");
             int i = 1; double mSum = 0;
             foreach (var s in e.Staff)
             {
@@ -357,7 +357,7 @@ namespace GqDesk
             sb.AppendLine("<tr><td>名册在册人数</td><td class='c'>" + e.Staff.Count + " 人</td><td>本名册</td></tr>");
             sb.AppendLine("<tr><td>科技人员月平均数（按名册折算）</td><td class='c'>" + fMon.ToString("0.00") + " 人</td><td>各人当年在岗月数合计 ÷ 12</td></tr>");
             sb.AppendLine("<tr><td>档案填报科技人员数</td><td class='c'>" + e.StaffTech + " 人</td><td>档案页</td></tr>");
-            sb.AppendLine("<tr><td>占比</td><td class='c'>" + (e.StaffTotal > 0 ? (Math.Max(fMon, (double)e.StaffTech) / e.StaffTotal * 100).ToString("0.00") + "%" : TODO)
+            sb.AppendLine("<tr><td>占比</td><td class='c'>" + (e.StaffTotal > 0 ? (Math.Max(fMon, (double)e.StaffTech) / e.StaffTotal * 100).ToString("0.00") + "%" : Blank)
                 + "</td><td>门槛 10%</td></tr></table>");
             if (e.Staff.Count > 0 && Math.Abs(fMon - e.StaffTech) > 0.5)
                 sb.AppendLine("<p>提示：名册折算 " + fMon.ToString("0.00") + " 人与档案填报 " + e.StaffTech
@@ -394,7 +394,7 @@ namespace GqDesk
                 sb.AppendLine("<tr><td class='k' style='width:22%;background:#F7FAFC'>产品名称</td><td>" + T(ps.Name) + "</td>"
                     + "<td class='k' style='width:16%;background:#F7FAFC'>编号</td><td style='width:18%'>" + T(ps.Code) + "</td></tr>");
                 sb.AppendLine("<tr><td class='k' style='background:#F7FAFC'>对应研发项目</td><td>" + T(ps.RdCodes) + "</td>"
-                    + "<td class='k' style='background:#F7FAFC'>上年度收入</td><td>" + (ps.Income > 0 ? W(ps.Income) + " 万元" : TODO) + "</td></tr>");
+                    + "<td class='k' style='background:#F7FAFC'>上年度收入</td><td>" + (ps.Income > 0 ? W(ps.Income) + " 万元" : Blank) + "</td></tr>");
                 sb.AppendLine("<tr><td class='k' style='background:#F7FAFC'>所属技术领域</td><td colspan='3'>"
                     + T(Fields.FullPath(e)) + "（" + H(Fields.Code(e)) + "）</td></tr></table>");
 
@@ -407,7 +407,7 @@ namespace GqDesk
                 sb.AppendLine("<h2>五、应用场景与主要客户</h2>");
                 sb.AppendLine(P(ps.Customer));
                 sb.AppendLine("<p>本产品收入已计入近一年高新技术产品（服务）收入，占比情况见《高新技术产品（服务）汇总表》。</p>");
-                sb.AppendLine("<div class='sign'>" + (e.Name ?? TODO) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+                sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
 
                 made.Add(Write(sub, (!string.IsNullOrEmpty(ps.Code) ? ps.Code + "_" : n.ToString("00") + "_") + Safe(ps.Name) + "_产品说明.html",
                     Shell("高新技术产品（服务）说明", e.Name + "　｜　" + (ps.Name ?? ""), sb.ToString())));
@@ -503,7 +503,7 @@ namespace GqDesk
             sb.AppendLine("</table>");
             sb.AppendLine("<p>上述制度须以公司正式文件形式发布（有文号、有签发日期、有盖章），并与研发辅助账、"
                 + "项目立项与结题材料、培训与考核记录相互印证。</p>");
-            sb.AppendLine("<div class='sign'>" + (e.Name ?? TODO) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+            sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
             return Write(dir, "04_研发组织管理水平.html", Shell("企业研发组织管理水平说明", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
@@ -524,18 +524,18 @@ namespace GqDesk
                 int pc = 0;
                 foreach (var r in e.Rds) if (r.Year == y.Year) pc++;
                 rd += y.RdCounted; rev += y.Revenue;
-                sb.AppendLine("<tr><td class='c'>" + y.Year + "</td><td class='c'>" + (pc > 0 ? pc + " 个" : TODO)
+                sb.AppendLine("<tr><td class='c'>" + y.Year + "</td><td class='c'>" + (pc > 0 ? pc + " 个" : Blank)
                     + "</td><td class='r'>" + W(y.RdCounted) + "</td><td class='r'>" + W(y.Revenue) + "</td><td class='c'>"
-                    + (y.Revenue > 0 ? (y.RdCounted / y.Revenue * 100).ToString("0.00") + "%" : TODO) + "</td><td>"
+                    + (y.Revenue > 0 ? (y.RdCounted / y.Revenue * 100).ToString("0.00") + "%" : Blank) + "</td><td>"
                     + (y.RdCounted > 0 && y.Revenue > 0
-                        ? (y.RdCounted / y.Revenue >= 0.05 ? "达到 5% 档"
-                           : y.RdCounted / y.Revenue >= 0.04 ? "达到 4% 档"
-                           : y.RdCounted / y.Revenue >= 0.03 ? "达到 3% 档" : "低于 3%")
+                        ? (y.RdCounted / y.Revenue >= TaxRules.HtRdLow ? "达到 5% 档"
+                           : y.RdCounted / y.Revenue >= TaxRules.HtRdMid ? "达到 4% 档"
+                           : y.RdCounted / y.Revenue >= TaxRules.HtRdHigh ? "达到 3% 档" : "低于 3%")
                         : "数据不全") + "</td></tr>");
             }
             sb.AppendLine("<tr><td class='c'><b>合计</b></td><td class='c'>" + e.Rds.Count + " 个</td><td class='r'><b>" + W(rd)
                 + "</b></td><td class='r'><b>" + W(rev) + "</b></td><td class='c'><b>"
-                + (rev > 0 ? (rd / rev * 100).ToString("0.00") + "%" : TODO) + "</b></td><td>三年累计口径</td></tr>");
+                + (rev > 0 ? (rd / rev * 100).ToString("0.00") + "%" : Blank) + "</b></td><td>三年累计口径</td></tr>");
             sb.AppendLine("</table>");
             sb.AppendLine("<p>注：表中研发费用为按认定口径归集的计入额（委托外部研究开发费用按实际发生额的 80% 计入），"
                 + "与项目台账中的实际发生额存在差额，属口径差异，申报时以辅助账为准。</p>");
@@ -552,10 +552,10 @@ namespace GqDesk
                     if (r.Year != y.Year) continue;
                     any = true; sub += r.Cost;
                     sb.AppendLine("<tr><td class='c'>" + (n++) + "</td><td class='c'>" + T(r.Code) + "</td><td>" + T(r.Name)
-                        + "</td><td class='c'>" + T(r.Leader) + "</td><td class='r'>" + (r.Cost > 0 ? W(r.Cost) : TODO)
+                        + "</td><td class='c'>" + T(r.Leader) + "</td><td class='r'>" + (r.Cost > 0 ? W(r.Cost) : Blank)
                         + "</td><td class='c'>" + H(r.Status) + "</td></tr>");
                 }
-                if (!any) sb.AppendLine("<tr><td colspan='6' class='c'>" + TODO + " 该年度未录入研发项目。</td></tr>");
+                if (!any) sb.AppendLine("<tr><td colspan='6' class='c'>" + Blank + " 该年度未录入研发项目。</td></tr>");
                 else sb.AppendLine("<tr><td colspan='4' class='r'><b>小计</b></td><td class='r'><b>" + W(sub) + "</b></td><td></td></tr>");
                 sb.AppendLine("</table>");
             }
@@ -578,7 +578,7 @@ namespace GqDesk
                 sb.AppendLine("<p>近三年累计实施研发项目 " + e.Rds.Count + " 项，投入研发费用 " + W(rd) + " 万元；形成知识产权 " + e.Ips.Count
                     + " 项，实现科技成果转化 " + Calc.DistinctTrans(e) + " 项，高新技术产品（服务）收入 " + W(SumPs(e)) + " 万元。</p>");
             }
-            sb.AppendLine("<div class='sign'>" + (e.Name ?? TODO) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+            sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
             return Write(dir, "05_近三年研发活动情况说明.html", Shell("近三年研发活动情况说明", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
@@ -665,7 +665,7 @@ namespace GqDesk
 
         private static void Row(StringBuilder sb, string k, string v)
         {
-            sb.AppendLine("<tr><td style='width:33%;background:#F7FAFC'>" + H(k) + "</td><td>" + (string.IsNullOrEmpty(v) ? TODO : H(v)) + "</td></tr>");
+            sb.AppendLine("<tr><td style='width:33%;background:#F7FAFC'>" + H(k) + "</td><td>" + (string.IsNullOrEmpty(v) ? Blank : H(v)) + "</td></tr>");
         }
 
         // ======================================================================
@@ -705,7 +705,7 @@ namespace GqDesk
             o.Say("生成产品说明…");
             list.AddRange(ProductDocs(e, dir, o));
             o.Say("生成组卷目录…");
-            var index = Index(e, dir, list, o);     // 组卷目录
+            Index(e, dir, list, o);     // 组卷目录
             count = list.Count + 1;
             if (o.UseAi) WriteAiLog(e, dir, o);
             return dir;
@@ -738,16 +738,16 @@ namespace GqDesk
             if (o.Stop) throw new OperationCanceledException();
             o.Say("AI 撰写研发组织管理水平…");
             o.Calls++;
-            string w2; string[] org = AiWriter.Org(e, out w2);
+            string whyOrg; string[] org = AiWriter.Org(e, out whyOrg);
             if (org != null) { o.OrgText = org; o.Ok++; }
-            else { o.Fail++; o.Notes.Add("研发组织管理水平：AI 未完成（" + w2 + "），该份用模板"); }
+            else { o.Fail++; o.Notes.Add("研发组织管理水平：AI 未完成（" + whyOrg + "），该份用模板"); }
 
             if (o.Stop) throw new OperationCanceledException();
             o.Say("AI 撰写近三年研发活动情况说明…");
             o.Calls++;
-            string w3; string[] act = AiWriter.Activity(e, out w3);
+            string whyAct; string[] act = AiWriter.Activity(e, out whyAct);
             if (act != null) { o.ActText = act; o.Ok++; }
-            else { o.Fail++; o.Notes.Add("近三年研发活动情况说明：AI 未完成（" + w3 + "），该份用模板"); }
+            else { o.Fail++; o.Notes.Add("近三年研发活动情况说明：AI 未完成（" + whyAct + "），该份用模板"); }
         }
 
         private static void WriteAiLog(Enterprise e, string dir, DocOpt o)
@@ -1047,7 +1047,7 @@ namespace GqDesk
                     + "<th style='width:13%'>目标值</th><th style='width:20%'>验证方式</th></tr>");
             if (rows.Count == 0)
             {
-                sb.AppendLine("<tr><td colspan='" + (closing ? 6 : 5) + "' class='c'>" + TODO + " 技术指标未录入（按体式须 3—6 项，每项含现有水平、目标值、验证方式）。</td></tr>");
+                sb.AppendLine("<tr><td colspan='" + (closing ? 6 : 5) + "' class='c'>" + Blank + " 技术指标未录入（按体式须 3—6 项，每项含现有水平、目标值、验证方式）。</td></tr>");
                 sb.AppendLine("</table>");
             }
             else
@@ -1064,7 +1064,6 @@ namespace GqDesk
                 }
                 sb.AppendLine("</table>");
                 if (closing) sb.AppendLine("<p>实际值与证据名称取自检测报告、试验记录与验收资料，交件前逐项补齐；部分达成的须在此写明差距。</p>");
-                return sb.ToString();
             }
             return sb.ToString();
         }
@@ -1077,7 +1076,7 @@ namespace GqDesk
                 + "<th>项目分工</th><th style='width:16%'>投入工时比例</th></tr>");
             if (team.Count == 0)
             {
-                sb.AppendLine("<tr><td colspan='5' class='c'>" + TODO + " 名册中未标注参与本项目的人员（人员与工时可按体式先挂空，定稿前补齐）。</td></tr>");
+                sb.AppendLine("<tr><td colspan='5' class='c'>" + Blank + " 名册中未标注参与本项目的人员（人员与工时可按体式先挂空，定稿前补齐）。</td></tr>");
                 sb.AppendLine("</table>");
             }
             else
@@ -1107,14 +1106,13 @@ namespace GqDesk
             sb.AppendLine("<table><tr><th style='width:16%'>阶段</th><th style='width:30%'>时间</th><th>主要工作内容</th><th style='width:28%'>阶段成果</th></tr>");
             if (st.Count == 0)
             {
-                sb.AppendLine("<tr><td colspan='4' class='c'>" + TODO + " 进度计划未录入（按体式须覆盖立项到验收，最后一行必须是验收）。</td></tr></table>");
+                sb.AppendLine("<tr><td colspan='4' class='c'>" + Blank + " 进度计划未录入（按体式须覆盖立项到验收，最后一行必须是验收）。</td></tr></table>");
             }
             else
             {
                 foreach (var x in st)
                     sb.AppendLine("<tr><td class='c'>" + C(x[0]) + "</td><td class='c'>" + C(x[1]) + "</td><td>" + C(x[2]) + "</td><td>" + C(x[3]) + "</td></tr>");
                 sb.AppendLine("</table>");
-                return sb.ToString();
             }
             return sb.ToString();
         }
@@ -1135,7 +1133,7 @@ namespace GqDesk
                 "委托境内外部机构或个人进行研究开发"};
             for (int i = 0; i < Subj.Length; i++)
                 sb.AppendLine("<tr><td class='c'>" + (i + 1) + "</td><td>" + Subj[i] + "</td><td class='r'>"
-                    + (r.Budget > 0 ? (sub[i] / 10000.0).ToString("N2") : "") + "</td><td>" + use[i] + "</td></tr>");
+                    + (r.Budget > 0 ? W(sub[i]) : "") + "</td><td>" + use[i] + "</td></tr>");
             sb.AppendLine("<tr><td class='c'>—</td><td><b>合计</b></td><td class='r'><b>" + Money(r.Budget) + "</b></td><td></td></tr></table>");
             sb.AppendLine("<p>分项加总等于总额，总额与当年研发费用归集表中本项目额度一致；金额取整数或 .50 结尾，比例按本企业实际支出结构调整，不作硬性对应。</p>");
             return sb.ToString();
@@ -1207,9 +1205,9 @@ namespace GqDesk
                 var ips = IpOf(e, r);
                 sb.AppendLine("<table><tr><th style='width:6%'>序号</th><th style='width:22%'>成果名称</th><th style='width:11%'>成果类型</th>"
                     + "<th style='width:15%'>载体形式</th><th style='width:18%'>权属或登记号</th><th style='width:16%'>应用情况</th></tr>");
-                if (ips.Count == 0) sb.AppendLine("<tr><td colspan='6' class='c'>" + TODO + " 尚未关联系知识产权，交件前补登。</td></tr>");
+                if (ips.Count == 0) sb.AppendLine("<tr><td colspan='6' class='c'>" + Blank + " 尚未关联系知识产权，交件前补登。</td></tr>");
                 else { int i = 1; foreach (var ip in ips)
-                    sb.AppendLine("<tr><td class='c'>" + (i++) + "</td><td>" + H(ip) + "</td><td class='c'>" + TODO + "</td><td>" + TODO + "</td><td>" + TODO + "</td><td>" + TODO + "</td></tr>"); }
+                    sb.AppendLine("<tr><td class='c'>" + (i++) + "</td><td>" + H(ip) + "</td><td class='c'>" + Blank + "</td><td>" + Blank + "</td><td>" + Blank + "</td><td>" + Blank + "</td></tr>"); }
                 sb.AppendLine("</table>");
                 sb.AppendLine("<p>成果权属归" + C(e.Name) + "所有，为职务发明，不存在权属纠纷。</p>");
 
@@ -1242,7 +1240,7 @@ namespace GqDesk
             sb.AppendLine("<table><tr><th style='width:16%'>阶段</th><th style='width:27%'>计划时间</th><th>主要工作内容</th>"
                 + "<th style='width:25%'>完成情况</th></tr>");
             if (stages.Count == 0)
-                sb.AppendLine("<tr><td colspan='4' class='c'>" + TODO + " 立项书未录进度计划，无法逐阶段对照。</td></tr>");
+                sb.AppendLine("<tr><td colspan='4' class='c'>" + Blank + " 立项书未录进度计划，无法逐阶段对照。</td></tr>");
             else
             {
                 foreach (var x in stages)
@@ -1259,7 +1257,7 @@ namespace GqDesk
                 + "<th style='width:14%'>决算（万元）</th><th style='width:12%'>偏差</th><th style='width:20%'>说明</th></tr>");
             for (int i = 0; i < Subj.Length; i++)
                 sb.AppendLine("<tr><td class='c'>" + (i + 1) + "</td><td>" + Subj[i] + "</td><td class='r'>"
-                    + (r.Budget > 0 ? (sub[i] / 10000.0).ToString("N2") : "") + "</td><td class='r'></td><td class='c'></td><td></td></tr>");
+                    + (r.Budget > 0 ? W(sub[i]) : "") + "</td><td class='r'></td><td class='c'></td><td></td></tr>");
             sb.AppendLine("<tr><td class='c'>—</td><td><b>合计</b></td><td class='r'><b>" + Money(r.Budget) + "</b></td><td class='r'><b>" + Money(r.Cost)
                 + "</b></td><td class='c'>" + Diff(r.Budget, r.Cost) + "</td><td>决算须取自研发辅助账，不得等于预算</td></tr></table>");
             return sb.ToString();
