@@ -1899,7 +1899,7 @@ namespace GqDesk
                 lbTaxHead.Text = "利润总额 " + Tax.M(taxResult.ProfitTotal) + "\u3000应纳税所得额 " + Tax.M(taxResult.Taxable) + "\u3000应补（退）" + Tax.M(taxResult.Settle) + " 元";
             else
                 lbTaxHead.Text = "还没有可用的财务数据";
-            lbTaxNote.Text = "口径版本 2026.12.1。行次按 A100000（33 行版）编排，仅供内部测算；各地电子税务局当年版本的填报口径如有微调，以系统提示为准。加计比例 "
+            lbTaxNote.Text = "口径版本 " + TaxRules.Version + "。行次按 A100000（33 行版）编排，仅供内部测算；各地电子税务局当年版本的填报口径如有微调，以系统提示为准。加计比例 "
                 + (TaxRules.AddRate * 100d).ToString("0") + "%，委托研发按 " + (TaxRules.OutsourceRate * 100d).ToString("0")
                 + "% 计入，其他相关费用限额 10%，高企其他费用限额 20%。";
         }

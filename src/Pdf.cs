@@ -84,7 +84,6 @@ namespace GqDesk {
                 bool started = Process.GetProcessesByName("EXCEL").Length == 0;
                 dynamic app = null;
                 dynamic wb = null;
-                bool flag2;
                 try {
                     app = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
                     app.Visible = false;
@@ -109,9 +108,9 @@ namespace GqDesk {
                     } catch {
                     }
                 }
-                flag2 = File.Exists(pdf) && new FileInfo(pdf).Length > 2000L;
-                if (flag2) How = "Excel 导出";
-                return flag2;
+                bool success = File.Exists(pdf) && new FileInfo(pdf).Length > 2000L;
+                if (success) How = "Excel 导出";
+                return success;
             }
         }
 

@@ -59,8 +59,7 @@ namespace GqDesk {
             r.Sell = f1.SellExp; r.Admin = f1.AdminExp; r.FinExp = f1.FinExp;
             r.AssetImp = f1.AssetImp; r.InvInc = f1.InvInc; r.NonOpInc = f1.NonOpInc; r.NonOpExp = f1.NonOpExp;
 
-            bool hasDetail = HasDetail(f1);
-            if (!hasDetail) {
+            if (!HasDetail(f1)) {
                 r.OpProfit = 0;
                 r.ProfitTotal = f1.ProfitTotal;
                 // 兼容旧档案：没有明细时营业利润记 0，利润总额为 0 的按营业收入的 5% 估算
@@ -100,10 +99,10 @@ namespace GqDesk {
                         l.Year + " 年度还有 " + M(remain) + " 元亏损没补完，到 " + year + " 年已满 " + gap + " 年，超过 " + yrs + " 年结转期，不能再用。"));
                     r.LossRows.Add(new[]{ l.Year.ToString(), M(l.Amount), M(l.Used), "0.00", "0.00", "超期不可弥补" });
                 } else {
-                    double rem = Math.Min(remain, allow - used);
-                    if (rem < 0) rem = 0;
-                    used += rem;
-                    r.LossRows.Add(new[]{ l.Year.ToString(), M(l.Amount), M(l.Used), M(rem), M(remain - rem), gap + "/" + yrs + " 年" });
+                    double take = Math.Min(remain, allow - used);
+                    if (take < 0) take = 0;
+                    used += take;
+                    r.LossRows.Add(new[]{ l.Year.ToString(), M(l.Amount), M(l.Used), M(take), M(remain - take), gap + "/" + yrs + " 年" });
                 }
             }
             r.LossUsed = used;
@@ -112,24 +111,24 @@ namespace GqDesk {
             r.Rate = r.TY.HighTech ? TaxRules.HighTechRate : TaxRules.LegalRate;
             r.TaxDue = r.Taxable * TaxRules.LegalRate;
             // 减免：高企按15%相当于再减免10个百分点；小微与高企不能同时享受
-            double reliefHt = 0, reliefKind = 0; string reliefWhich = "无";
+            double relief = 0; string reliefKind = "无";
             if (r.TY.HighTech) {
-                reliefHt = r.Taxable * (TaxRules.LegalRate - TaxRules.HighTechRate);
-                reliefWhich = "高新技术企业减按15%（企业所得税法第二十八条）";
+                relief = r.Taxable * (TaxRules.LegalRate - TaxRules.HighTechRate);
+                reliefKind = "高新技术企业减按15%（企业所得税法第二十八条）";
             }
             if (!r.TY.HighTech && r.TY.SmallBiz && r.Taxable > 0 && r.Taxable <= TaxRules.SmallCap) {
                 double sm = r.Taxable * TaxRules.SmallRate;
-                if (r.Taxable * TaxRules.LegalRate - sm > reliefHt) { reliefHt = r.Taxable * TaxRules.LegalRate - sm; reliefWhich = "小型微利企业（2023年第12号，实际税负5%）"; }
+                if (r.Taxable * TaxRules.LegalRate - sm > relief) { relief = r.Taxable * TaxRules.LegalRate - sm; reliefKind = "小型微利企业（2023年第12号，实际税负5%）"; }
             }
             if (r.TY.HighTech && r.TY.SmallBiz && r.Taxable > 0 && r.Taxable <= TaxRules.SmallCap) {
                 double sm = r.Taxable * TaxRules.SmallRate;
                 double smOnly = r.Taxable * TaxRules.LegalRate - sm;
-                if (smOnly > reliefHt) r.Risks.Add(new TaxRisk(1, "高企与小微只能择优",
-                    "按小微算减免 " + M(smOnly) + " 元，比高企 15% 的 " + M(reliefHt) + " 元更省，但两项不能叠加，只能选一个。程序这次按高企算，你要换就把「小微比较」关掉再核一遍税负。"));
+                if (smOnly > relief) r.Risks.Add(new TaxRisk(1, "高企与小微只能择优",
+                    "按小微算减免 " + M(smOnly) + " 元，比高企 15% 的 " + M(relief) + " 元更省，但两项不能叠加，只能选一个。程序这次按高企算，你要换就把「小微比较」关掉再核一遍税负。"));
             }
-            r.Relief = reliefHt;
-            r.ReliefKind = reliefWhich;
-            r.TaxPayable = r.TaxDue - reliefHt;
+            r.Relief = relief;
+            r.ReliefKind = reliefKind;
+            r.TaxPayable = r.TaxDue - relief;
             r.Prepaid = r.TY.Prepaid > 0 ? r.TY.Prepaid : f1.IncomeTaxPaid;
             r.Settle = r.TaxPayable - r.Prepaid;
             BuildRows(r);
@@ -215,8 +214,8 @@ namespace GqDesk {
             if (r.TY.NegativeList) r.Risks.Add(new TaxRisk(0, "属加计扣除负面清单行业", "烟草制造、住宿餐饮、批发零售、房地产、租赁商务服务、娱乐业不适用加计扣除（财税〔2015〕119号），本次加计额按 0 计。"));
             // 委外研发
             if (f.RdActual > 0) {
-                double out1 = f.RdOutsource / f.RdActual;
-                if (out1 > 0.5) r.Risks.Add(new TaxRisk(1, "委外研发占比偏高", "委托外部 " + (out1 * 100).ToString("0.00") + "%，超过一半，容易被要求提供受托方资质、合同与费用明细。"));
+                double outShare = f.RdOutsource / f.RdActual;
+                if (outShare > 0.5) r.Risks.Add(new TaxRisk(1, "委外研发占比偏高", "委托外部 " + (outShare * 100).ToString("0.00") + "%，超过一半，容易被要求提供受托方资质、合同与费用明细。"));
                 if (f.RdDomestic > 0 && f.RdDomestic + 0.005 < f.RdActual - f.RdOutsource)
                     r.Risks.Add(new TaxRisk(1, "存在境外研发费用", "境内研发费 " + N(f.RdDomestic) + " 低于研发费合计 " + N(f.RdActual) + "。高企认定口径委托境外研发费不计入；加计口径委托境外部分不得超过境内符合条件研发费的三分之二（财税〔2018〕64号）。"));
             }
@@ -246,8 +245,7 @@ namespace GqDesk {
             var r = Calc(e, year);
             if (!r.Ok) return null;
             Directory.CreateDirectory(Store.OutDir);
-            string baseDir = Store.OutDir;
-            string folder = Path.Combine(baseDir, "汇算_" + SafeName(e.Name) + "_" + year + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            string folder = Path.Combine(Store.OutDir, "汇算_" + SafeName(e.Name) + "_" + year + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, "企业所得税汇算底稿_" + year + ".xlsx");
             var sheets = new List<Xlsx.Sheet>();
@@ -257,7 +255,7 @@ namespace GqDesk {
             sum.Merges.Add("A1:D1");
             sum.Merges.Add("A12:D12");
             sum.Merges.Add("A13:D13");
-            sum.Rows.Add(new Xlsx.Row(1, "" + e.Name + "\u3000" + year + " 年度企业所得税汇算测算", "", "", ""));
+            sum.Rows.Add(new Xlsx.Row(1, e.Name + "\u3000" + year + " 年度企业所得税汇算测算", "", "", ""));
             sum.Rows.Add(new Xlsx.Row(0, ""));
             sum.Rows.Add(new Xlsx.Row(4, "项目", "金额（元）", "项目", "金额（元）"));
             sum.Rows.Add(new Xlsx.Row(2, "营业收入", N(r.Rev), "利润总额", N(r.ProfitTotal)));
@@ -271,14 +269,13 @@ namespace GqDesk {
             var rowNote = new Xlsx.Row(3, "说明：行次按 A100000（33 行版）编排，仅供内部测算与底稿留档；各地电子税务局的填报口径如有微调，以系统提示为准。", "", "", "");
             rowNote.Height = 34;
             sum.Rows.Add(rowNote);
-            sum.Rows.Add(new Xlsx.Row(3, "口径版本 2026.12.1；生成时间 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), "", "", ""));
+            sum.Rows.Add(new Xlsx.Row(3, "口径版本 " + TaxRules.Version + "；生成时间 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), "", "", ""));
             sheets.Add(sum);
 
             var main = new Xlsx.Sheet("A100000主表");
             main.Widths = new[] { 8, 34, 20, 40 };
             main.Rows.Add(new Xlsx.Row(1, "行次", "项目", "金额（元）", "说明"));
-            foreach (var row in r.Rows) {
-                var cells = row;
+            foreach (var cells in r.Rows) {
                 main.Rows.Add(new Xlsx.Row(cells[1] == "应纳税所得额" ? 4 : 2, cells[0], cells[1], cells[2], cells[3]));
             }
             sheets.Add(main);
@@ -304,14 +301,14 @@ namespace GqDesk {
             var los = new Xlsx.Sheet("A106000弥补亏损");
             los.Widths = new[] { 12, 20, 20, 20, 20, 22 };
             los.Rows.Add(new Xlsx.Row(1, "亏损年度", "可结转亏损额", "已弥补", "本年弥补", "结转以后年度", "结转期"));
-            foreach (var row in r.LossRows) { var c = row; los.Rows.Add(new Xlsx.Row(2, c)); }
+            foreach (var c in r.LossRows) los.Rows.Add(new Xlsx.Row(2, c));
             if (r.LossRows.Count == 0) los.Rows.Add(new Xlsx.Row(3, "无以前年度亏损记录。", "", "", "", "", ""));
             sheets.Add(los);
 
             var rd = new Xlsx.Sheet("A107012研发加计");
             rd.Widths = new[] { 30, 22, 46 };
             rd.Rows.Add(new Xlsx.Row(1, "项目", "金额（元）", "说明"));
-            foreach (var row in r.RdRows) { var c = row; rd.Rows.Add(new Xlsx.Row(c[0].Contains("加计扣除额") ? 4 : 2, c[0], c[1], c[2])); }
+            foreach (var c in r.RdRows) rd.Rows.Add(new Xlsx.Row(c[0].Contains("加计扣除额") ? 4 : 2, c[0], c[1], c[2]));
             sheets.Add(rd);
 
             var ht = new Xlsx.Sheet("A107041高企优惠");

@@ -6,41 +6,17 @@ namespace GqDesk
 {
 	public class TaxAdj
 	{
-		public string Item
-		{
-			get;
-			set;
-		}
+		public string Item { get; set; }
 
-		public double Book
-		{
-			get;
-			set;
-		}
+		public double Book { get; set; }
 
-		public double Tax
-		{
-			get;
-			set;
-		}
+		public double Tax { get; set; }
 
-		public double Up
-		{
-			get;
-			set;
-		}
+		public double Up { get; set; }
 
-		public double Down
-		{
-			get;
-			set;
-		}
+		public double Down { get; set; }
 
-		public string Basis
-		{
-			get;
-			set;
-		}
+		public string Basis { get; set; }
 
 		public TaxAdj()
 		{
@@ -68,23 +44,11 @@ namespace GqDesk
 
 	public class LossRow
 	{
-		public int Year
-		{
-			get;
-			set;
-		}
+		public int Year { get; set; }
 
-		public double Amount
-		{
-			get;
-			set;
-		}
+		public double Amount { get; set; }
 
-		public double Used
-		{
-			get;
-			set;
-		}
+		public double Used { get; set; }
 
 		public LossRow()
 		{

@@ -154,10 +154,9 @@ namespace GqDesk {
             if(!System.Text.RegularExpressions.Regex.IsMatch(q,Topic[i][0])) continue;
             hit++;
             sb.AppendLine("■ "+Topic[i][1]);
-            string[] nums=Topic[i].Length>2?Topic[i][2].Split(','):new[]{Topic[i][1]};
-            string[] ns=nums;
+            string[] keys=Topic[i].Length>2?Topic[i][2].Split(','):new[]{Topic[i][1]};
             for(int n=0;n<Basis.GetLength(0);n++){
-              foreach(string k in ns){
+              foreach(string k in keys){
                 if(Basis[n,0]==k) sb.AppendLine("　依据："+Basis[n,1]+"——"+Basis[n,2]);
               }
             }
