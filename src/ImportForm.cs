@@ -32,7 +32,6 @@ namespace GqDesk
             g.Columns.Add("v", "金额（元）"); g.Columns[2].FillWeight = 22;
             g.Columns.Add("s", "来源行"); g.Columns[3].FillWeight = 40;
             foreach (var x in h) g.Rows.Add(new object[] { true, x.Label, x.Value.ToString("#,##0.00"), x.Src });
-            g.CellValueChanged += (s, ev) => { };
             var foot = new Panel(); foot.Dock = DockStyle.Bottom; foot.Height = 52;
             foot.BackColor = Ui.Bg;
             var ok = Ui.Btn("确认导入", false); ok.Location = new Point(12, 10); ok.Size = new Size(110, 32);
