@@ -292,7 +292,7 @@ namespace GqDesk {
           // 静默安装到本目录
           string target = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
           using (Process pr = Process.Start(new ProcessStartInfo(file, "/S /dir=\"" + target + "\"") { UseShellExecute = false })) {
-            pr.WaitForExit(300000);
+            if (!pr.WaitForExit(300000)) { err = "扩展包安装器 5 分钟未装完，看 %TEMP%\\gq-ocrpack.log"; return false; }
             if (pr.ExitCode != 0) { err = "扩展包安装器返回 " + pr.ExitCode + "，看 %TEMP%\\gq-ocrpack.log"; return false; }
           }
         } else { err = "只认 .exe 或 .zip"; return false; }

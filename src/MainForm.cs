@@ -34,7 +34,7 @@ namespace GqDesk
             sidebar.Controls.Add(navUsers); sidebar.Controls.Add(navAbout); sidebar.Controls.Add(navUpdate); sidebar.Controls.Add(userLine); sidebar.Controls.Add(ver);
 
             var top = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.White };
-            top.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Ui.Line), 0, top.Height - 1, top.Width, top.Height - 1);
+            top.Paint += (s, e) => { using (var pen = new Pen(Ui.Line)) e.Graphics.DrawLine(pen, 0, top.Height - 1, top.Width, top.Height - 1); };
             crumb = new Label { Text = "项目坞", Font = Ui.FB(10.5f), ForeColor = Color.FromArgb(18, 48, 76), AutoSize = true, Location = new Point(20, 17) };
             roleChip = new Label { Text = Store.CurrentRole, Font = Ui.F(8.5f), ForeColor = Color.FromArgb(27, 94, 150), BackColor = Color.FromArgb(231, 240, 249), AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Size = new Size(64, 24), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             top.Controls.Add(crumb); top.Controls.Add(roleChip);

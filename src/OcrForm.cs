@@ -105,6 +105,7 @@ namespace GqDesk
             }
             catch (Exception ex)
             {
+                file = null; run.Enabled = false;
                 MessageBox.Show(this, "这张图打不开：" + ex.Message, "提示");
             }
         }

@@ -39,6 +39,7 @@ namespace GqDesk {
             dynamic doc = null;
             string err = "";
             try {
+                if (File.Exists(pdf)) File.Delete(pdf);
                 app = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
                 app.Visible = false;
                 app.DisplayAlerts = 0;
@@ -85,6 +86,7 @@ namespace GqDesk {
                 dynamic app = null;
                 dynamic wb = null;
                 try {
+                    if (File.Exists(pdf)) File.Delete(pdf);
                     app = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
                     app.Visible = false;
                     app.DisplayAlerts = false;

@@ -414,10 +414,10 @@ namespace GqDesk
         // 体裁包同样先查地址、再对 SHA256，通过后才保存
         if (genreUrl.Length > 0 && newGenre.Length > 0 && newGenre != Genre.Version)
         {
-          if (!Allowed(genreUrl)) { message = "体裁包地址不在白名单内，已拒绝。"; return false; }
-          byte[] genreBlob = GetBytes(genreUrl, 20000);
-          if (genreSha.Length > 0 && !String.Equals(Sha256(genreBlob), genreSha, StringComparison.OrdinalIgnoreCase))
-          { message = "体裁包校验不通过，继续用本地这一版。"; }
+          byte[] genreBlob = Allowed(genreUrl) ? GetBytes(genreUrl, 20000) : null;
+          if (genreBlob == null) message = (message.Length > 0 ? message + "\n" : "") + "体裁包地址不在白名单内，已拒绝。";
+          else if (genreSha.Length > 0 && !String.Equals(Sha256(genreBlob), genreSha, StringComparison.OrdinalIgnoreCase))
+          { message = (message.Length > 0 ? message + "\n" : "") + "体裁包校验不通过，继续用本地这一版。"; }
           else
           {
             Genre.Save(new UTF8Encoding(false).GetString(genreBlob), newGenre);

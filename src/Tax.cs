@@ -157,7 +157,7 @@ namespace GqDesk {
             r.Rows.Add(new[]{ "19", "纳税调整后所得", N(r.TaxedIncome), "13+15-16-17" });
             r.Rows.Add(new[]{ "21", "弥补以前年度亏损", N(r.LossUsed), "" });
             r.Rows.Add(new[]{ "23", "应纳税所得额", N(r.Taxable), "19-21" });
-            r.Rows.Add(new[]{ "24", "税率", (r.Rate * 100).ToString("0") + "%", "" });
+            r.Rows.Add(new[]{ "24", "税率", (TaxRules.LegalRate * 100).ToString("0") + "%", "" });
             r.Rows.Add(new[]{ "25", "应纳所得税额", N(r.TaxDue), "23×25%" });
             r.Rows.Add(new[]{ "26", "减免所得税额", N(r.Relief), r.ReliefKind });
             r.Rows.Add(new[]{ "31", "实际应纳所得税额", N(r.TaxPayable), "25-26" });

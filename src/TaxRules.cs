@@ -163,7 +163,7 @@ namespace GqDesk {
             if(Topic[i][1]=="研发费用加计扣除"&&r!=null&&r.Ok)
               sb.AppendLine("　本企业："+r.Year+" 年加计口径研发费 "+Tax.M(r.RdBase)+" 元，加计可扣 "+Tax.M(r.RdAdd)+" 元；其他相关费用已按限额 "+Tax.M(r.RdOtherCap)+" 元计。");
             if(Topic[i][1]=="高企 15%"&&r!=null&&r.Ok)
-              sb.AppendLine("　本企业：应纳税所得额 "+Tax.M(r.Taxable)+" 元，按 "+((r.Rate*100).ToString("0"))+"% 算应纳 "+Tax.M(r.TaxDue)+" 元，减免 "+Tax.M(r.Relief)+" 元。");
+              sb.AppendLine("　本企业：应纳税所得额 "+Tax.M(r.Taxable)+" 元，按 "+((LegalRate*100).ToString("0"))+"% 算应纳 "+Tax.M(r.TaxDue)+" 元，减免 "+Tax.M(r.Relief)+" 元。");
             if(Topic[i][1]=="高企研发费占比"&&r!=null&&r.Ok&&r.Fin!=null&&r.Fin.Revenue>0)
               sb.AppendLine("　本企业：研发费占比 "+(r.Fin.RdCounted/r.Fin.Revenue*100).ToString("0.00")+"%，门槛 "+(HtRdLine(r.Fin.Revenue)*100).ToString("0")+"%（"+HtRdLineText(r.Fin.Revenue)+"）。");
             if(Topic[i][1]=="亏损结转"&&r!=null&&r.Ok)

@@ -40,12 +40,12 @@ namespace GqDesk.Tests
         [Fact]
         public void Documents_BuildAllWritesEveryFormat()
         {
-            var e = T.Sample("出卷页"); e.Rds[1].Status = "已结题";
+            var e = T.Sample("出卷页"); e.Rds[1].Status = "已结题"; e.Name += "&甲";
             var f = T.Open(e);
             Modal.Answer = DialogResult.OK;                 // “现在打开文件夹？” → explorer.exe 替身
             T.Call(f, "BuildAll");
             Assert.Contains(Modal.Said, s => s.StartsWith("已生成 14 份材料到"));
-            string dir = Directory.GetDirectories(Store.OutDir, "卷_出卷页_*").Single();
+            string dir = Directory.GetDirectories(Store.OutDir, "卷_出卷页&甲_*").Single();
             var files = Directory.GetFiles(dir).Select(Path.GetFileName).ToList();
             Assert.Contains("06_RD与PS关联表.xlsx", files);
             Assert.Contains(files, x => x.StartsWith("00_组卷目录") && x.EndsWith(".html"));
@@ -60,7 +60,8 @@ namespace GqDesk.Tests
             Assert.DoesNotContain("AI_写作记录.txt", files);
             Func<string, string> html = k => File.ReadAllText(Path.Combine(dir, files.First(x => x.Contains(k) && x.EndsWith(".html"))));
             Assert.Contains("数据平台研发", html("01_")); Assert.Contains("工程师8", html("名册")); Assert.Contains("PS01", html("02_"));
-            Assert.Contains("70.59%", html("02_"));                    // 2025 年 PS 收入 ÷ 2025 年主营收入
+            Assert.Contains("70.59%", html("02_"));
+            Assert.Contains("<div class='sign'>出卷页&amp;甲<br>", html("04_"));                    // 2025 年 PS 收入 ÷ 2025 年主营收入
             Assert.Contains("RD03 采集网关研发：项目负责人未填", html("00_"));   // 组卷目录附体式自查
             Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "结题报告"), "RD0*.docx").Length);
             Assert.Contains("同意通过验收", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "结题报告"), "RD02*.html").Single()));
@@ -83,7 +84,7 @@ namespace GqDesk.Tests
             string b = Loop.Start();
             Loop.Set("/v1/chat/completions", 200, Loop.Chat(Loop.Json("purpose content route result keytech innovation intro a b c d".Split(' ').SelectMany(k => new[] { k, new string('字', 24) }).ToArray())));
             Ai.Cfg.Enabled = true; Ai.Cfg.BaseUrl = b + "/v1"; Ai.Cfg.Model = "stub"; Ai.Cfg.SkipPreview = false; Ai.SetKey("sk-test"); Ai.Save();
-            var e = T.Sample("AI出卷"); e.Rds.RemoveRange(1, 2);
+            var e = T.Sample("AI出卷"); e.Rds.RemoveRange(1, 2); e.Rds[0].Code = "RD/01";
             var f = T.Open(e);
             Docs.OutPdf = false;
             try
@@ -96,7 +97,7 @@ namespace GqDesk.Tests
             string dir = Directory.GetDirectories(Store.OutDir, "卷_AI出卷_*").Single();
             string log = File.ReadAllText(Path.Combine(dir, "AI_写作记录.txt"));
             Assert.Contains("调用 4 次，成功 4 次，降级 0 次", log);
-            string rd = File.ReadAllText(Directory.GetFiles(dir, "*.html", SearchOption.AllDirectories).First(x => x.Contains("立项书")));
+            string rd = File.ReadAllText(Path.Combine(dir, "立项书", "RD_01_数据平台研发_立项书.html"));
             Assert.Contains("数据平台研发", rd);
         }
 
@@ -133,6 +134,12 @@ namespace GqDesk.Tests
             Assert.Contains("程序本体有新版本 0.6.1", T.Get<TextBox>(up, "log").Text);
             T.Call(up, "DoRollback");
             Assert.Equal("2026.12.1", Rules.Version);
+            Loop.Set("/manifest", 200, Loop.Json("ruleVersion", "2026.12.2", "ruleUrl", b + "/rule", "sha256", Loop.Sha(rule),
+                "genreVersion", "2026.12.3", "genreUrl", b.Replace("127.0.0.1", "localhost") + "/genre"));
+            T.Call(up, "DoCheck");                                  // 规则已换、体裁地址外域：两句都报，检查记录照记
+            Assert.Equal("2026.12.2", Rules.Version);
+            Assert.StartsWith("规则已更新到 2026.12.2", Sync.LastResult);
+            Assert.EndsWith("体裁包地址不在白名单内，已拒绝。", Sync.LastResult);
             T.Call(up, "OpenDir", Sync.RuleDir);
             Assert.DoesNotContain(Modal.Said, s => !s.StartsWith("已设置") && !s.StartsWith("把口径回滚"));
 
@@ -206,11 +213,14 @@ namespace GqDesk.Tests
             }
             e.Mats[3].Path = img.Substring(Store.Root.Length + 1); e.Mats[3].Status = "有";
             var f = T.Open(e);
-            string pack = Path.Combine(T.Repo, "bin", "Release", "ocr-pack.zip"), txt = Path.Combine(T.Root, "识别.txt"), got = null;
+            string pack = Path.Combine(T.Repo, "bin", "Release", "ocr-pack.zip"), txt = Path.Combine(T.Root, "识别.txt"), got = null, bad = Path.Combine(T.Root, "坏图.png");
+            bool stale = true;
             Modal.Reset(d =>
             {
                 var o = d as OcrForm;
                 if (o == null) return Modal.PickFile(d, d.Text.Contains("OCR") ? pack : txt);
+                File.WriteAllText(bad, "不是图片"); o.LoadImage(bad);   // 好图之后选了张打不开的：不能拿它去识别
+                stale = T.Get<Button>(o, "run").Enabled; o.LoadImage(img);
                 T.Call(o, "Run");
                 var poll = new Timer { Interval = 200 };
                 poll.Tick += delegate
@@ -226,6 +236,7 @@ namespace GqDesk.Tests
             T.Call(Btn(f, "扫描件识别…"), "OnClick", EventArgs.Empty);   // 按钮在没选中的页签上，PerformClick 不动
             Assert.Contains(Modal.Said, s => s.Contains("识别引擎已装到"));
             Assert.True(Ocr.Ready);
+            Assert.False(stale); Assert.Contains(Modal.Said, s => s.StartsWith("这张图打不开"));
             Assert.Contains("高新技术", got.Replace(" ", ""));
             Assert.Contains("高新技术", File.ReadAllText(txt));
         }

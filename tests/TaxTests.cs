@@ -33,6 +33,7 @@ namespace GqDesk.Tests
             Assert.Equal(10e4, r.RdAdd, 2);
             Assert.Equal(20e4, r.Taxable, 2);      // 30 万 − 加计 10 万
             Assert.Equal(0.15, r.Rate, 6);
+            Assert.Equal("25%", r.Rows.Single(x => x[0] == "24")[2]);   // 第 25 行按 25% 算应纳，15% 体现在第 26 行减免
             Assert.Equal(2e4, r.Relief, 2);        // 减 10 个百分点
             Assert.Equal(3e4, r.TaxPayable, 2);
             Assert.False(Has(r, "高企与小微只能择优"));

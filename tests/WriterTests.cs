@@ -78,6 +78,7 @@ namespace GqDesk.Tests
             e.Rds.Add(r);
             e.Staff.Add(new StaffItem { Name = "张三", Projects = "RD01", ShareMap = "RD01:50" });
             e.Staff.Add(new StaffItem { Name = "李四", Projects = "RD01", ShareMap = "RD01:40" });
+            e.Staff.Add(new StaffItem { Name = "赵六", Projects = "RD010" });   // 编号以 RD01 开头的别的项目，不算本项目组
             Assert.StartsWith("未发现体式硬伤", Docs.Validate(e).Single());
 
             r.EndDate = "2024-12-01"; r.Budget = 100.3e4; r.Indicators = "吞吐|1万||压测"; r.Stages = "设计\n开发\n试运行";
@@ -92,6 +93,10 @@ namespace GqDesk.Tests
             r.Cost = r.Budget;
             w = string.Join("\n", Docs.Validate(e));
             Assert.Contains("负责人 王五 同期负责 3 个项目", w); Assert.Contains("决算与预算几乎相同", w);
+
+            r.EndDate = "2025-10-31";                              // 三项分在三年，前后不重叠
+            for (int i = 1; i <= 2; i++) { e.Rds[i].StartDate = (2025 - i) + "-01-01"; e.Rds[i].EndDate = (2025 - i) + "-12-31"; }
+            Assert.DoesNotContain("同期负责", string.Join("\n", Docs.Validate(e)));
         }
     }
 }

@@ -273,7 +273,7 @@ namespace GqDesk
             foreach (var ps in e.Pss)
             {
                 if (string.IsNullOrWhiteSpace(ps.RdCodes) || string.IsNullOrWhiteSpace(r.Code)) continue;
-                if (ps.RdCodes.IndexOf(r.Code, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (!HasCode(ps.RdCodes, r.Code)) continue;
                 foreach (var x in (ps.IpNames ?? "").Split(new[] { '、', '，', ',', '；', ';' }))
                 { var t = x.Trim(); if (t.Length > 0 && !acc.Contains(t)) acc.Add(t); }
             }
@@ -289,7 +289,7 @@ namespace GqDesk
             {
                 n++;
                 if (string.IsNullOrWhiteSpace(ps.RdCodes) || string.IsNullOrWhiteSpace(r.Code)) continue;
-                if (ps.RdCodes.IndexOf(r.Code, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (!HasCode(ps.RdCodes, r.Code)) continue;
                 var code = string.IsNullOrWhiteSpace(ps.Code) ? ("PS" + n.ToString("00")) : ps.Code;
                 if (!acc.Contains(code)) acc.Add(code);
             }
@@ -407,9 +407,9 @@ namespace GqDesk
                 sb.AppendLine("<h2>五、应用场景与主要客户</h2>");
                 sb.AppendLine(P(ps.Customer));
                 sb.AppendLine("<p>本产品收入已计入近一年高新技术产品（服务）收入，占比情况见《高新技术产品（服务）汇总表》。</p>");
-                sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+                sb.AppendLine("<div class='sign'>" + H(e.Name) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
 
-                made.Add(Write(sub, (!string.IsNullOrEmpty(ps.Code) ? ps.Code + "_" : n.ToString("00") + "_") + Safe(ps.Name) + "_产品说明.html",
+                made.Add(Write(sub, (!string.IsNullOrEmpty(ps.Code) ? Safe(ps.Code) + "_" : n.ToString("00") + "_") + Safe(ps.Name) + "_产品说明.html",
                     Shell("高新技术产品（服务）说明", e.Name + "　｜　" + (ps.Name ?? ""), sb.ToString())));
             }
             return made;
@@ -503,7 +503,7 @@ namespace GqDesk
             sb.AppendLine("</table>");
             sb.AppendLine("<p>上述制度须以公司正式文件形式发布（有文号、有签发日期、有盖章），并与研发辅助账、"
                 + "项目立项与结题材料、培训与考核记录相互印证。</p>");
-            sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+            sb.AppendLine("<div class='sign'>" + H(e.Name) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
             return Write(dir, "04_研发组织管理水平.html", Shell("企业研发组织管理水平说明", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
@@ -578,7 +578,7 @@ namespace GqDesk
                 sb.AppendLine("<p>近三年累计实施研发项目 " + e.Rds.Count + " 项，投入研发费用 " + W(rd) + " 万元；形成知识产权 " + e.Ips.Count
                     + " 项，实现科技成果转化 " + Calc.DistinctTrans(e) + " 项，高新技术产品（服务）收入 " + W(SumPs(e)) + " 万元。</p>");
             }
-            sb.AppendLine("<div class='sign'>" + (e.Name ?? Blank) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
+            sb.AppendLine("<div class='sign'>" + H(e.Name) + "<br>" + DateTime.Now.ToString("yyyy 年 M 月") + "</div>");
             return Write(dir, "05_近三年研发活动情况说明.html", Shell("近三年研发活动情况说明", e.Name + "　｜　申报年度 " + e.Year, sb.ToString()));
         }
 
@@ -884,9 +884,17 @@ namespace GqDesk
             foreach (var s in e.Staff)
             {
                 if (string.IsNullOrEmpty(code)) { l.Add(s); continue; }              // 本项目尚未立项编号：先列全在册
-                if ((s.Projects ?? "").IndexOf(code, StringComparison.OrdinalIgnoreCase) >= 0) l.Add(s);
+                if (HasCode(s.Projects, code)) l.Add(s);
             }
             return l;
+        }
+
+        // 编号列表里有没有这一个编号：逐个比对，RD1 不算进 RD10
+        private static bool HasCode(string list, string code)
+        {
+            foreach (var x in (list ?? "").Split(new[] { '、', '，', ',', '；', ';', ' ' }))
+                if (string.Equals(x.Trim(), code.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
         }
 
         // ── 立项书 ──────────────────────────────────────────────────────
@@ -961,7 +969,7 @@ namespace GqDesk
                 sb.AppendLine("<h2>九、立项审批</h2>");
                 sb.AppendLine(Approval());
 
-                made.Add(Write(sub, (!string.IsNullOrEmpty(r.Code) ? r.Code + "_" : n.ToString("00") + "_") + Safe(r.Name) + "_立项书.html",
+                made.Add(Write(sub, (!string.IsNullOrEmpty(r.Code) ? Safe(r.Code) + "_" : n.ToString("00") + "_") + Safe(r.Name) + "_立项书.html",
                     Shell("研发项目立项书", e.Name + "　｜　" + (r.Name ?? ""), sb.ToString(), false)));
             }
             return made;
@@ -1228,7 +1236,7 @@ namespace GqDesk
                 sb.AppendLine("<p>验收组不少于三人，至少一名来自项目组之外，验收人与立项书第六章成员不得全部重合。</p>");
                 sb.AppendLine("<table class='appr'><tr><th>单　位　意　见</th></tr><tr><td>企业负责人（签章）：（公章）<br>年　　月　　日</td></tr></table>");
 
-                made.Add(Write(sub, (!string.IsNullOrEmpty(r.Code) ? r.Code + "_" : n.ToString("00") + "_") + Safe(r.Name) + "_结题报告.html",
+                made.Add(Write(sub, (!string.IsNullOrEmpty(r.Code) ? Safe(r.Code) + "_" : n.ToString("00") + "_") + Safe(r.Name) + "_结题报告.html",
                     Shell("研发项目结题报告", e.Name + "　｜　" + (r.Name ?? ""), sb.ToString(), false)));
             }
             return made;
@@ -1278,7 +1286,7 @@ namespace GqDesk
         public static List<string> Validate(Enterprise e)
         {
             var w = new List<string>();
-            // 各负责人所负责的项目数
+            // 各负责人同期所负责的项目数（取各项目立项之日的最多）
             var busy = new Dictionary<string, int>();
             foreach (var r in e.Rds)
             {
@@ -1289,9 +1297,13 @@ namespace GqDesk
                 if (string.IsNullOrWhiteSpace(r.Leader)) w.Add(tag + "：项目负责人未填。");
                 else
                 {
-                    int busyN;
+                    int busyN, at = 0;
                     busy.TryGetValue(r.Leader, out busyN);
-                    busy[r.Leader] = busyN + 1;
+                    DateTime s0, o0, o1;
+                    bool dated = DateTime.TryParse(r.StartDate, out s0);
+                    foreach (var o in e.Rds)   // 本项目立项之日同一负责人在研的项目（日期不全的照算）
+                        if (o.Leader == r.Leader && (o == r || !dated || !DateTime.TryParse(o.StartDate, out o0) || !DateTime.TryParse(o.EndDate, out o1) || (o0 <= s0 && s0 <= o1))) at++;
+                    busy[r.Leader] = Math.Max(busyN, at);
                 }
                 if (string.IsNullOrWhiteSpace(r.StartDate)) w.Add(tag + "：立项日期未填（不得晚于首笔研发费用发生日期）。");
 
