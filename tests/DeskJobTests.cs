@@ -60,8 +60,8 @@ namespace GqDesk.Tests
             Assert.DoesNotContain("AI_写作记录.txt", files);
             Func<string, string> html = k => File.ReadAllText(Path.Combine(dir, files.First(x => x.Contains(k) && x.EndsWith(".html"))));
             Assert.Contains("数据平台研发", html("01_")); Assert.Contains("工程师8", html("名册")); Assert.Contains("PS01", html("02_"));
-            Assert.Contains("70.59%", html("02_"));
-            Assert.Contains("<div class='sign'>出卷页&amp;甲<br>", html("04_"));                    // 2025 年 PS 收入 ÷ 2025 年主营收入
+            Assert.Contains("70.59%", html("02_"));                    // 2025 年 PS 收入 ÷ 2025 年主营收入
+            Assert.Contains("<div class='sign'>出卷页&amp;甲<br>", html("04_"));   // 企业名转义后落款
             Assert.Contains("RD03 采集网关研发：项目负责人未填", html("00_"));   // 组卷目录附体式自查
             Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "结题报告"), "RD0*.docx").Length);
             Assert.Contains("同意通过验收", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "结题报告"), "RD02*.html").Single()));
